@@ -19,5 +19,5 @@ namespace brimeVel.Client.Core
 namespace brimeVel.Client.Mapper
 {
     /// <summary>Door state on a room exit.</summary>
-    public enum DoorState { None, Open, Closed, Locked }
+    public enum DoorState { None, Open, Closed, Locked, Hidden }
 }

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using brimeVel.Base;
 using NLua;
 
 namespace brimeVel.Client.Core;

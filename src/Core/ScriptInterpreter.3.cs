@@ -3,11 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using brimeVel.Client.Scripting;
 using brimeVel.Client.Mapper;
-using brimeVel.Client.Terminal;
-using brimeVel.Client.Network;
-using brimeVel.Client.Core.Planning;
 
 namespace brimeVel.Client.Core;
 

@@ -1,7 +1,5 @@
-using brimeVel.Client.Map;
 using Microsoft.Extensions.Logging;
 using NLua;
-using static brimeVel.Client.Core.ScriptEvaluator;
 
 namespace brimeVel.Client.Core;
 

@@ -1,5 +1,3 @@
-using brimeVel.Client.Core.Scripting;
-using brimeVel.Client.Services;
 using Microsoft.Extensions.Logging;
 using brimeVel;
 using System.Speech.Synthesis;

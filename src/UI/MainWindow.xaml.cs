@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using brimeVel.Client.Core;
-using brimeVel.Client.Scripting.Events;
 using brimeVel.Client.UI.About;
 using brimeVel.Client.UI.Controls;
 using brimeVel.Client.UI.Editors;
