@@ -344,6 +344,7 @@ public sealed class MudConnection : IAsyncDisposable
                 int consumed = await HandleTelnetAsync(buf, count, i, lineBuffer, ct);
                 if (_mccpActive) return consumed; // caller forwards rest to pipe
                 i = consumed;
+                continue;
             }
             else if (b == '\n')
             {
@@ -786,6 +787,7 @@ public sealed class MudConnection : IAsyncDisposable
                     if (!sbDone) { _inSubneg = true; _subnegOpt = opt2; }
                 }
                 else { i += 2; } // other 2-byte commands
+                continue;
             }
             else if (b == '\n')
 

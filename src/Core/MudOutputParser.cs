@@ -35,11 +35,11 @@ public class MudOutputParser
         if (rawLine.Length == 0)
             return;
 
-        // A prompt also goes on to OnLineParsed, so a handler subscribed to both sees the same
-        // text twice.
+        // A prompt is raised as OnPrompt only, so it is shown once.
         if (IsLikelyPrompt(rawLine))
         {
             OnPrompt?.Invoke(rawLine);
+            return;
         }
 
         var spans     = AnsiParser.Parse(rawLine);

@@ -27,6 +27,6 @@ public class OutputParsingTests
         Assert.Equal(((byte)10, (byte)20, (byte)30), spans[3].ForegroundRgb);
         Assert.Equal("Green plain redrgb", lines[0].CleanText);
         Assert.Equal(["\x1b[0m<100hp 50mv>"], prompts);
-        Assert.Empty(prompts.Where(p => p.Contains("Green")));
+        Assert.Single(lines);
     }
 }

@@ -1,0 +1,124 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using brimeVel.Client.Core;
+using brimeVel.StandIns;
+
+namespace brimeVel.Client.Tests;
+
+public class ConnectionTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    private sealed class Recorder
+    {
+        public readonly BlockingCollection<string> Lines = new();
+        public readonly BlockingCollection<string> Prompts = new();
+        public readonly BlockingCollection<(string Package, string Json)> Gmcp = new();
+
+        public Recorder(MudConnection c)
+        {
+            c.LineReceived += Lines.Add;
+            c.PromptReceived += Prompts.Add;
+            c.GmcpPacketReceived += (p, j) => Gmcp.Add((p, j));
+        }
+
+        public static string Next(BlockingCollection<string> from, Func<string, bool> match)
+        {
+            var end = DateTime.UtcNow + Wait;
+            while (from.TryTake(out var s, end - DateTime.UtcNow))
+                if (match(s)) return s;
+            throw new TimeoutException("nothing matched");
+        }
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task LogsInReceivesColouredTextGmcpAndAnswers(bool tls)
+    {
+        using var server = new StandInMudServer(0, tls);
+        await using var connection = new MudConnection();
+        var rec = new Recorder(connection);
+        var profile = new ConnectionProfile { Host = "127.0.0.1", Port = server.Port, UseSsl = tls, GaEorPrompt = true };
+        var echo = new BlockingCollection<bool>();
+        connection.EchoChanged += echo.Add;
+
+        await connection.ConnectAsync(profile.Host, profile.Port, profile);
+
+        Recorder.Next(rec.Lines, l => l.Contains("Welcome to the stand-in MUD"));
+        Assert.Equal("What is your name?", Recorder.Next(rec.Prompts, _ => true).Trim());
+        await connection.SendAsync("Tester");
+        Assert.Equal("Password:", Recorder.Next(rec.Prompts, _ => true).Trim());
+        Assert.True(echo.TryTake(out bool echoOn, Wait));
+        Assert.False(echoOn);
+        await connection.SendAsync("secret");
+
+        var (package, json) = rec.Gmcp.TryTake(out var packet, Wait) ? packet : default;
+        Assert.Equal("Char.Vitals", package);
+        Assert.Contains("\"hp\":100", json);
+        Assert.Contains("\x1b[1;33m", Recorder.Next(rec.Lines, l => l.Contains("Town Square")));
+        Assert.StartsWith("<100hp", Recorder.Next(rec.Prompts, _ => true));
+
+        await connection.SendAsync("say hello there");
+        Recorder.Next(rec.Lines, l => l.Contains("You say 'hello there'"));
+        Assert.True(connection.EchoEnabled);
+        Assert.Equal(ConnectionState.Connected, connection.State);
+    }
+
+    [Fact]
+    public async Task RefusedConnectionIsReportedAsError()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        await using var connection = new MudConnection();
+        string? error = null;
+        connection.ErrorOccurred += e => error = e;
+
+        await Assert.ThrowsAnyAsync<SocketException>(() => connection.ConnectAsync("127.0.0.1", port));
+        Assert.Equal(ConnectionState.Error, connection.State);
+        Assert.StartsWith("Connection failed", error);
+    }
+
+    [Fact]
+    public async Task TelnetCommandsInOneReadLoseNoBytes()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var offers = new BlockingCollection<byte[]>();
+        var serve = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            // IAC WILL GMCP, IAC WILL MCCP2, a prompt ended by IAC GA, a line, two GMCP packets: one write.
+            byte[] gmcp1 = [255, 250, 201, .. "Room.Info {}"u8, 255, 240];
+            byte[] gmcp2 = [255, 250, 201, .. "Char.Vitals {}"u8, 255, 240];
+            await stream.WriteAsync((byte[])[255, 251, 201, 255, 251, 86, .. "hp>"u8, 255, 249, .. "Next line\r\n"u8, .. gmcp1, .. gmcp2, .. "end\r\n"u8]);
+            var buf = new byte[64];
+            int n = 0;
+            while (n < 6) n += await stream.ReadAsync(buf.AsMemory(n));
+            offers.Add(buf[..n]);
+            await Task.Delay(500);
+        });
+
+        await using var connection = new MudConnection();
+        var rec = new Recorder(connection);
+        var profile = new ConnectionProfile { Mccp = false, GaEorPrompt = true };
+        await connection.ConnectAsync("127.0.0.1", port, profile);
+
+        Assert.Equal("hp>", Recorder.Next(rec.Prompts, _ => true));
+        Assert.Equal("Next line", Recorder.Next(rec.Lines, _ => true));
+        Assert.True(offers.TryTake(out var answers, Wait));
+        Assert.Equal(new byte[] { 255, 253, 201, 255, 254, 86 }, answers[..6]);
+        Assert.True(rec.Gmcp.TryTake(out var first, Wait));
+        Assert.True(rec.Gmcp.TryTake(out var second, Wait));
+        Assert.Equal(("Room.Info", "Char.Vitals"), (first.Package, second.Package));
+        Assert.Equal("end", Recorder.Next(rec.Lines, _ => true));
+        listener.Stop();
+        await serve;
+    }
+}

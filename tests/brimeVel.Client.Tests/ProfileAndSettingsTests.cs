@@ -1,0 +1,60 @@
+using brimeVel.Client.Core;
+
+namespace brimeVel.Client.Tests;
+
+public class ProfileAndSettingsTests
+{
+    [Fact]
+    public void ProfilesAreSavedAndLoadedBackWithCharacters()
+    {
+        var profile = new ConnectionProfile
+        {
+            Name = "Legend", Host = "127.0.0.1", Port = 9999, AutoLogin = true,
+            Characters = [new CharacterCredential { Name = "Hero", EncryptedPassword = CredentialProtector.Protect("pw 1"), IsDefault = true }],
+            CharInfoWidgets = [new CharInfoWidget { Type = "StatBar", Label = "HP", GmcpPackage = "Char.Vitals", ValueField = "hp", MaxField = "maxhp" }],
+        };
+        ProfileService.Save([profile]);
+
+        var loaded = Assert.Single(ProfileService.Load());
+        Assert.Equal(profile.Id, loaded.Id);
+        Assert.Equal(("Legend", 9999, true), (loaded.Name, loaded.Port, loaded.AutoLogin));
+        var character = Assert.Single(loaded.Characters);
+        Assert.True(character.IsDefault);
+        Assert.Equal("pw 1", CredentialProtector.Unprotect(character.EncryptedPassword));
+        Assert.Equal("maxhp", Assert.Single(loaded.CharInfoWidgets!).MaxField);
+        Assert.Equal("Legend", loaded.ToString());
+
+        File.WriteAllText(AppPaths.ProfilesFile, "{ not json");
+        Assert.Empty(ProfileService.Load());
+        File.Delete(AppPaths.ProfilesFile);
+        Assert.Empty(ProfileService.Load());
+    }
+
+    [Fact]
+    public void SettingsAreSavedAndLoadedBackAndDefaultWhenMissingOrBroken()
+    {
+        var settings = new ClientSettings { Theme = "Light", TtsRate = 3, AnsiColors = new string?[16] };
+        settings.AnsiColors[2] = "#00FF00";
+        SettingsService.Save(settings);
+
+        var loaded = SettingsService.Load();
+        Assert.Equal(("Light", 3, "#00FF00"), (loaded.Theme, loaded.TtsRate, loaded.AnsiColors![2]));
+
+        File.WriteAllText(AppPaths.SettingsFile, "[1,2");
+        var fallback = SettingsService.Load();
+        Assert.Null(fallback.AnsiColors);
+        Assert.True(fallback.SpeedwalkEnabled);
+    }
+
+    [Fact]
+    public void CredentialRoundTripAndUnreadableInput()
+    {
+        string secret = CredentialProtector.Protect("hunter2");
+        Assert.NotEqual("hunter2", secret);
+        Assert.Equal("hunter2", CredentialProtector.Unprotect(secret));
+        Assert.Equal("", CredentialProtector.Protect(""));
+        Assert.Equal("", CredentialProtector.Unprotect(""));
+        Assert.Equal("", CredentialProtector.Unprotect("not base64!"));
+        Assert.Equal("", CredentialProtector.Unprotect(Convert.ToBase64String(new byte[40])));
+    }
+}
