@@ -19,7 +19,8 @@ public class ProfileData
 }
 
 public record AliasRecord(string Name, string Body, string Class, string Engine = "TinTin");
-public record TriggerRecord(string Pattern, string Action, bool IsGag, double Priority, string Class, string Engine = "TinTin");
+/// <summary>Regex is the pattern as compiled, so a reloaded trigger matches the lines it matched before.</summary>
+public record TriggerRecord(string Pattern, string Action, bool IsGag, double Priority, string Class, string Engine = "TinTin", string? Regex = null);
 public record EventRecord(string Name, string Body, string Class);
 
 // ── Service ───────────────────────────────────────────────────────────────────
@@ -68,7 +69,7 @@ public static class ProfileDataService
 
             Triggers = interpreter.Triggers.GetAll()
                 .Where(t => t.SourceFile is null)
-                .Select(t => new TriggerRecord(t.PatternSource, t.Action, t.IsGag, t.Priority, t.Class, t.Engine))
+                .Select(t => new TriggerRecord(t.PatternSource, t.Action, t.IsGag, t.Priority, t.Class, t.Engine, t.Pattern.ToString()))
                 .ToList(),
 
             Variables = interpreter.Variables.GetAll()
@@ -101,7 +102,12 @@ public static class ProfileDataService
             interpreter.Aliases.Define(a.Name, a.Body, a.Class, null, a.Engine);
 
         foreach (var t in data.Triggers)
-            interpreter.Triggers.Add(t.Pattern, t.Action, t.IsGag, t.Priority, t.Class, null, t.Engine);
+            if (t.Regex is null)
+                interpreter.Triggers.Add(t.Pattern, t.Action, t.IsGag, t.Priority, t.Class, null, t.Engine);
+            else
+                interpreter.Triggers.Add(t.Pattern, new System.Text.RegularExpressions.Regex(t.Regex,
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled),
+                    t.Action, t.IsGag, t.Priority, t.Class, null, t.Engine);
 
         foreach (var kv in data.Variables)
             interpreter.Variables.Set(kv.Key, kv.Value, null);

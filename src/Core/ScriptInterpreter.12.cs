@@ -122,7 +122,7 @@ public sealed partial class ScriptInterpreter
 
     // ---- Static help topic table ----
 
-    private static readonly (string Command, string FullHelp, string ShortHelp)[] _helpTable =
+    private static readonly (string Topic, string Body, string See)[] _helpTable =
 
     [
 

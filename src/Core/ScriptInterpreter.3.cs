@@ -15,23 +15,23 @@ public sealed partial class ScriptInterpreter
     public bool SpeedwalkEnabled { get; set; } = true;
     public bool CommandEchoEnabled { get; set; } = true;
 
-    private readonly Dictionary<string, (string, string)> _functions = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, List<(string, string, string)>> _events = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Body, string? Class)> _functions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<(string Body, string? Class, string Id)>> _events = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<LoadedScript> _loadedScripts = new();
     private string _returnValue = string.Empty;
     private readonly Stack<Dictionary<string, string>> _localFrames = new();
     private readonly Stack<string[]> _callStack = new();
     private readonly Dictionary<string, CancellationTokenSource> _delays = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, System.Threading.Timer> _tickers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (string, double, string, string, bool)> _tickerData = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (string, DateTime, string, string)> _delayData = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Body, double Seconds, string? ClassName, string Engine, bool Enabled)> _tickerData = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Body, DateTime FireAt, string? Class, string Engine)> _delayData = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, System.Threading.Timer> _timeEventTimers = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, IScriptEngine> _engines = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<HighlightEntry> _highlights = new();
     private readonly List<SubstEntry> _substitutes = new();
 
-    // Macros: key name → (command, kind, enabled)
-    private readonly Dictionary<string, (string Command, string Kind, bool Enabled)> _macros = new(StringComparer.OrdinalIgnoreCase);
+    // Macros: key name → (body, engine, enabled)
+    private readonly Dictionary<string, (string Body, string Engine, bool Enabled)> _macros = new(StringComparer.OrdinalIgnoreCase);
     private bool _triggersEnabled = true;
     private readonly Stack<StringBuilder> _captureStack = new();
 
@@ -48,7 +48,7 @@ public sealed partial class ScriptInterpreter
     private List<PathStep> _findPath = [];
     private readonly Dictionary<string, bool> _messageEnabled = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, bool> _ignoreFlags   = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (string Label, string Command)> _buttons = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Command, string? ClassName)> _buttons = new(StringComparer.OrdinalIgnoreCase);
 
     // Screen/pane state
     private int _screenRows = 50;
@@ -140,7 +140,7 @@ public sealed partial class ScriptInterpreter
 
         // Regex / Simple / Lua alias: capture input-side groups so the body can use them.
         var captures = BuildAliasCaptures(input, regexMatch);
-        DispatchTrigger(null, matched.Body, matched.Engine, captures, input, isPromptLine: false);
+        DispatchTrigger(null, matched.Body, matched.Engine, captures, input, isPrompt: false);
     }
 
     private static string[] BuildAliasCaptures(string input, Match? regexMatch)
@@ -443,6 +443,7 @@ public sealed partial class ScriptInterpreter
             }
 
             _log.LogDebug("Send → MUD: \"{Text}\"", rawText);
+            if (_pathMapping && _moveDirs.Contains(rawText)) _findPath.Add(new PathStep(rawText, ReverseDir(rawText) ?? string.Empty));
             SendToMud?.Invoke(rawText);
             return;
         }

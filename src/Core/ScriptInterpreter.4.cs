@@ -87,7 +87,7 @@ public sealed partial class ScriptInterpreter
     // ── Events API ────────────────────────────────────────────────────────────
 
     public IReadOnlyList<EventDefinition> GetEvents()
-        => _events.SelectMany(kv => kv.Value.Select(h => new EventDefinition(kv.Key, h.Body, h.ClassName, h.Id)))
+        => _events.SelectMany(kv => kv.Value.Select(h => new EventDefinition(kv.Key, h.Body, h.Class, h.Id)))
                   .OrderBy(e => e.Name).ToList();
 
     public void RemoveEventHandler(string handlerId)
@@ -118,7 +118,7 @@ public sealed partial class ScriptInterpreter
                 if (kv.Value[i].Id != handlerId) continue;
                 // Handlers are tuples, so the entry is replaced whole, keeping class and id. The
                 // body change alone does not touch any time-event timer.
-                kv.Value[i] = (newBody, kv.Value[i].ClassName, kv.Value[i].Id);
+                kv.Value[i] = (newBody, kv.Value[i].Class, kv.Value[i].Id);
                 return;
             }
         }
@@ -613,7 +613,7 @@ public sealed partial class ScriptInterpreter
     /// <summary>
     /// Converts a TinTin-pattern to a raw regex string (no match timeout applied).
     /// </summary>
-    private static string TtPatternToRegexString(string pattern)
+    internal static string TtPatternToRegexString(string pattern)
     {
         // A leading "~" means the rest is already a regex. "~{...}" also strips the braces.
         if (pattern.StartsWith("~{") && pattern.EndsWith('}'))
@@ -640,8 +640,8 @@ public sealed partial class ScriptInterpreter
                     case 's': sb.Append(@"(\s+)"); i++; continue;
                     case 'w': sb.Append(@"(\w+)"); i++; continue;
                     case >= '1' and <= '9':
-                        // %1-%9: lazy capture
-                        sb.Append("(.+?)");
+                        // %1-%9: lazy capture, except at the end, where it takes the rest of the line
+                        sb.Append(i + 2 == pattern.Length ? "(.+)" : "(.+?)");
                         i++; continue;
                 }
             }

@@ -145,7 +145,7 @@ public sealed partial class ScriptInterpreter
         // Walk the matches manually (a MatchEvaluator can't handle nested { }).
         var sb = new System.Text.StringBuilder();
         int searchFrom = 0;
-        foreach (var m in FuncCallRx.Matches(text))
+        foreach (Match m in FuncCallRx.Matches(text))
         {
             // Matches that begin inside a call body already handled belong to that outer call's
             // raw arguments and are skipped, not evaluated twice.
@@ -245,7 +245,7 @@ public sealed partial class ScriptInterpreter
         // Redefining a trigger with the same pattern, compared case-insensitively, replaces it;
         // gags with that pattern are left alone.
         Triggers.RemoveAll(t => !t.IsGag && string.Equals(t.PatternSource, ttPattern, StringComparison.OrdinalIgnoreCase));
-        Triggers.Add(ttPattern, rx, cmd.Args[1], isGag: false, priority, _currentClass, _currentSourceFile, sourceEngine: "TinTin");
+        Triggers.Add(ttPattern, rx, cmd.Args[1], isGag: false, priority, _currentClass, _currentSourceFile, engine: "TinTin");
     }
 
     private void ExecGag(ScriptCommand cmd)
@@ -262,8 +262,8 @@ public sealed partial class ScriptInterpreter
         string gagPattern = cmd.Args[0];
         Regex rx = TtPatternToRegex(gagPattern);
         Triggers.RemoveAll(t => t.IsGag && string.Equals(t.PatternSource, gagPattern, StringComparison.OrdinalIgnoreCase));
-        Triggers.Add(gagPattern, rx, replacement: string.Empty,
-                     isGag: true, priority: 5.0, _currentClass, _currentSourceFile, sourceEngine: "TinTin");
+        Triggers.Add(gagPattern, rx, action: string.Empty,
+                     isGag: true, priority: 5.0, _currentClass, _currentSourceFile, engine: "TinTin");
     }
 
     private void ExecUntrigger(ScriptCommand cmd)
@@ -423,7 +423,7 @@ public sealed partial class ScriptInterpreter
             _delays.Remove(id!);
             _delayData.Remove(id!);
             // This runs on a thread-pool thread, not on the thread that scheduled the delay.
-            ExecuteEngineScript(body, Triggers, Variables);
+            ExecuteEngineScript(body, Triggers, Variables, engine);
             DelaysChanged?.Invoke();
         }, TaskContinuationOptions.None);
 
@@ -453,7 +453,7 @@ public sealed partial class ScriptInterpreter
     // ── #ticker ───────────────────────────────────────────────────────
 
     public IReadOnlyList<TickerDefinition> GetTickers() =>
-        _tickerData.Select(kv => new TickerDefinition(kv.Key, kv.Value.Body, kv.Value.Seconds, kv.Value.Class, kv.Value.Engine, kv.Value.Enabled))
+        _tickerData.Select(kv => new TickerDefinition(kv.Key, kv.Value.Body, kv.Value.Seconds, kv.Value.ClassName, kv.Value.Engine, kv.Value.Enabled))
                    .OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase).ToList();
 
     public IReadOnlyList<DelayDefinition> GetDelays() =>
@@ -492,7 +492,7 @@ public sealed partial class ScriptInterpreter
         {
             // Pausing a ticker only skips the body; the timer keeps firing.
             if (_tickerData.TryGetValue(name, out var current) && !current.Enabled) return;
-            ExecuteEngineScript(body, Triggers, Variables);
+            ExecuteEngineScript(body, Triggers, Variables, engine);
         }, null, ms, ms);
         _tickers[name] = timer;
         _tickerData[name] = (body, seconds, _currentClass, engine, true);
@@ -502,7 +502,7 @@ public sealed partial class ScriptInterpreter
     public bool SetTickerEnabled(string name, bool enabled)
     {
         if (!_tickerData.TryGetValue(name, out var data)) return false;
-        _tickerData[name] = (data.Body, data.Seconds, data.Class, data.Engine, enabled);
+        _tickerData[name] = (data.Body, data.Seconds, data.ClassName, data.Engine, enabled);
         TickersChanged?.Invoke();
         return true;
     }
