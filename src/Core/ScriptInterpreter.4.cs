@@ -1,3 +1,4 @@
+using brimeVel.Client.Mapper;
 using Microsoft.Extensions.Logging;
 using NLua;
 
@@ -545,8 +546,41 @@ public sealed partial class ScriptInterpreter
         return sb.ToString();
     }
 
+    /// <summary>
+    /// GMCP Room.Info makes the room it names (by its number) the current room. An unknown room is
+    /// created with the packet's name, area and exits; an exit to an unknown number makes an
+    /// unnamed room that is filled in when the packet for it arrives.
+    /// </summary>
     private void MaybeSyncMapRoomFromGmcp(string package, System.Text.Json.JsonElement root)
     {
+        if (ActiveMap is null || !package.Equals("Room.Info", StringComparison.OrdinalIgnoreCase)) return;
+        static string? Text(System.Text.Json.JsonElement e) =>
+            e.ValueKind == System.Text.Json.JsonValueKind.String ? e.GetString() : e.GetRawText();
+        if (!root.TryGetProperty("num", out var num) || Text(num) is not { Length: > 0 } vnum) return;
+
+        MapRoom RoomByVnum(string v)
+        {
+            if (ActiveMap.Rooms.Values.FirstOrDefault(r => r.Vnum == v) is { } known) return known;
+            var created = new MapRoom { Id = ActiveMap.NewId(), Vnum = v };
+            return ActiveMap.Rooms[created.Id] = created;
+        }
+        var room = RoomByVnum(vnum);
+
+        if (room.Name == new MapRoom().Name)
+        {
+            if (root.TryGetProperty("name", out var name)) room.Name = Text(name) ?? room.Name;
+            if (root.TryGetProperty("area", out var area) || root.TryGetProperty("zone", out area)) room.Area = Text(area) ?? "";
+            if (root.TryGetProperty("exits", out var exits) && exits.ValueKind == System.Text.Json.JsonValueKind.Object)
+                foreach (var exit in exits.EnumerateObject())
+                    if (Text(exit.Value) is { Length: > 0 } target)
+                        room.Exits[NormalizeDir(exit.Name)] = new MapExit { TargetId = RoomByVnum(target).Id };
+        }
+
+        if (ActiveMap.CurrentRoomId is { } previous && previous != room.Id) ActiveMap.PushHistory(previous);
+        ActiveMap.CurrentRoomId = room.Id;
+        ActiveMap.DisplayCenterRoomId = room.Id;
+        ActiveMap.DisplayZ = 0;
+        MapUpdated?.Invoke();
     }
 
     // ── #help ─────────────────────────────────────────────────────────────────

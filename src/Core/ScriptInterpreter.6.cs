@@ -290,9 +290,10 @@ public sealed partial class ScriptInterpreter
             Echo($"[Map] New room {newRoom.Id} auto-created via {dir}.");
         }
 
-        // The view follows the current room and switches to its Z level.
+        // The view follows the current room and shows its level (DisplayZ is relative to the room
+        // the view centres on).
         ActiveMap.DisplayCenterRoomId = ActiveMap.CurrentRoomId;
-        ActiveMap.DisplayZ = ActiveMap.CurrentRoom!.Z;
+        ActiveMap.DisplayZ = 0;
         MapUpdated?.Invoke();
 
         // Raise MAP ENTER ROOM event.
@@ -457,7 +458,7 @@ public sealed partial class ScriptInterpreter
 
         ActiveMap.CurrentRoomId = dest.Id;
         ActiveMap.DisplayCenterRoomId = dest.Id;
-        ActiveMap.DisplayZ = dest.Z;
+        ActiveMap.DisplayZ = 0;
         if (VerboseMode) Echo($"[Map] Teleported to room {dest.Id} '{dest.Name}'.");
         MapUpdated?.Invoke();
         FireEvent("MAP ENTER ROOM", [dest.Id, dest.Name, dest.Area, dest.Vnum]);
@@ -478,7 +479,7 @@ public sealed partial class ScriptInterpreter
 
         ActiveMap.CurrentRoomId       = target.Id;
         ActiveMap.DisplayCenterRoomId = target.Id;
-        ActiveMap.DisplayZ            = target.Z;
+        ActiveMap.DisplayZ            = 0;
         Echo($"[Map] Current room set to {target.Id} '{target.Name}'.");
         MapUpdated?.Invoke();
     }
@@ -494,7 +495,7 @@ public sealed partial class ScriptInterpreter
         // The popped id may belong to a room deleted since it was pushed. In that case CurrentRoom
         // is null and DisplayZ keeps its old value.
         if (ActiveMap.CurrentRoom is not null)
-            ActiveMap.DisplayZ = ActiveMap.CurrentRoom.Z;
+            ActiveMap.DisplayZ = 0;
         Echo($"[Map] Returned to room {prev} '{ActiveMap.CurrentRoom?.Name}'.");
         MapUpdated?.Invoke();
     }
@@ -656,7 +657,7 @@ public sealed partial class ScriptInterpreter
 
         ActiveMap.CurrentRoomId       = dest.Id;
         ActiveMap.DisplayCenterRoomId = dest.Id;
-        ActiveMap.DisplayZ            = dest.Z;
+        ActiveMap.DisplayZ            = 0;
         MapUpdated?.Invoke();
     }
 

@@ -107,7 +107,8 @@ public class MapModel
                 if (!dist.TryGetValue(exit.TargetId, out int oldDist) || newDist < oldDist)
                 {
                     dist[exit.TargetId] = newDist;
-                    prev[exit.TargetId] = (cur, cmd);
+                    // An exit's Command, when set, is what gets sent; else its direction.
+                    prev[exit.TargetId] = (cur, exit.Command.Length > 0 ? exit.Command : cmd);
                     queue.Enqueue(exit.TargetId, newDist);
                 }
             }
@@ -569,6 +570,8 @@ public class MapModel
     {
         Rooms.Clear();
         foreach (var (k, v) in other.Rooms) Rooms[k] = v;
+        Landmarks.Clear();
+        foreach (var (k, v) in other.Landmarks) Landmarks[k] = v;
         CurrentRoomId = other.CurrentRoomId;
         DisplayCenterRoomId = other.DisplayCenterRoomId;
         DisplayZ = other.DisplayZ;

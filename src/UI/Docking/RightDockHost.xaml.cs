@@ -21,6 +21,8 @@ public partial class RightDockHost : UserControl
     {
         _session = session;
         SessionInfoPanel.Initialize(session);
+        MapPanel.Initialize(session.MapAdapter.Map);
+        session.MapAdapter.OnMapUpdated += MapPanel.Refresh;
 
         // Map clicks are turned into interpreter commands, so the map panel never moves the player
         // itself; the room id is wrapped in braces as a single argument.
