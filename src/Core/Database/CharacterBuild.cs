@@ -11,13 +11,12 @@ namespace brimeVel.Client.Core.Database
     public class CharacterBuild
     {
         /// <summary>
-        /// WhenWritingDefault drops values equal to the type default (0, null), not the
-        /// initializers here. A stat saved as 0 is therefore left out, and on load comes back as 33
-        /// rather than 0.
+        /// Only nulls are left out: a 0 (the first longhouse, Strength, a stat of 0) must be written,
+        /// or it would load back as the initializer here.
         /// </summary>
         private static readonly JsonSerializerOptions _jsonOpts = new()
         {
-            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         };
 
         public long Id { get; set; }

@@ -18,6 +18,12 @@ public class LegendHubImporter
     private const int PAGE_SIZE = 100;
 
     /// <summary>
+    /// Where the queries are posted: GQL_URL unless the BRIMEVEL_LEGENDHUB_URL environment
+    /// variable names another address (a stand-in on this machine, say).
+    /// </summary>
+    public string Endpoint { get; set; } = Environment.GetEnvironmentVariable("BRIMEVEL_LEGENDHUB_URL") is { Length: > 0 } url ? url : GQL_URL;
+
+    /// <summary>
     /// A single static client is shared by every importer instance and every page request, rather
     /// than creating one per call.
     /// </summary>
@@ -150,7 +156,7 @@ public class LegendHubImporter
             // The page number is pasted into the query text in place of $PAGE. It is an int, so
             // only digits are inserted.
             var body = new { query = GQL_QUERY.Replace("$PAGE", page.ToString()) };
-            using var res = await Http.PostAsJsonAsync(GQL_URL, body, ct);
+            using var res = await Http.PostAsJsonAsync(Endpoint, body, ct);
             // A non-success HTTP status throws here, before the transaction is opened, so the
             // failed page writes nothing.
             res.EnsureSuccessStatusCode();
@@ -208,7 +214,7 @@ public class LegendHubImporter
             ct.ThrowIfCancellationRequested();
             var q    = MOB_QUERY.Replace("$PAGE", page.ToString());
             var body = new { query = q };
-            using var res = await Http.PostAsJsonAsync(GQL_URL, body, ct);
+            using var res = await Http.PostAsJsonAsync(Endpoint, body, ct);
             res.EnsureSuccessStatusCode();
 
             using var doc    = await JsonDocument.ParseAsync(await res.Content.ReadAsStreamAsync(ct), cancellationToken: ct);
@@ -267,7 +273,7 @@ public class LegendHubImporter
             ct.ThrowIfCancellationRequested();
             var query = QUEST_QUERY.Replace("$PAGE", page.ToString());
             var body  = new { query };
-            using var res = await Http.PostAsJsonAsync(GQL_URL, body, ct);
+            using var res = await Http.PostAsJsonAsync(Endpoint, body, ct);
             res.EnsureSuccessStatusCode();
 
             using var doc   = await JsonDocument.ParseAsync(await res.Content.ReadAsStreamAsync(ct), cancellationToken: ct);

@@ -24,12 +24,9 @@ public partial class DatabaseWindow : ThemedWindow
         MobTab.Initialize(db);
         QuestTab.Initialize(db);
 
-        // Set global reference immediately, and re-assert it whenever the window is activated.
-        DatabaseManager.SetCurrent(db);
-        // With several database windows open, the one last activated becomes the current database.
-        Activated += (_, _) => DatabaseManager.SetCurrent(db);
-
-        // The window owns the manager it was given and disposes it on close.
+        // The window owns the manager it was given and disposes it on close. It is a viewer: the
+        // current database (the Character window's) is a manager of its own, which this one never
+        // becomes, so closing the viewer leaves it open.
         Closed += (_, _) => db.Dispose();
     }
 }
