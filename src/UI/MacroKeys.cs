@@ -76,12 +76,13 @@ internal static class MacroKeys
         if (baseName is null) return null;
 
         // Build prefix — shift is not combined with ctrl+letter names
+        bool ctrlLetter = baseName.StartsWith("ctrl+");
+        // Named keys with ctrl get "ctrl+", as the escape sequences name them: ctrl+up gives "ctrl+up".
+        if (ctrl && !ctrlLetter) baseName = "ctrl+" + baseName;
         if (alt)  baseName = "alt+"   + baseName;
-        // Alt is applied first, so ctrl+letter with alt becomes "alt+ctrl+c" and this check no
-        // longer matches; shift is then added, giving "shift+alt+ctrl+c". Only the bare
-        // "ctrl+<letter>" name drops shift. Named keys with ctrl get no "ctrl+" prefix at all, so
-        // ctrl+up from the keyboard yields "up".
-        if (shift && !baseName.StartsWith("ctrl+")) baseName = "shift+" + baseName;
+        // Alt is applied first, so ctrl+letter with alt becomes "alt+ctrl+c"; shift is then added,
+        // giving "shift+alt+ctrl+c". Only the bare "ctrl+<letter>" name drops shift.
+        if (shift && !(ctrlLetter && !alt)) baseName = "shift+" + baseName;
 
         return baseName;
     }

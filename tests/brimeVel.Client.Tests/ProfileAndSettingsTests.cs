@@ -31,6 +31,25 @@ public class ProfileAndSettingsTests
     }
 
     [Fact]
+    public void PresetWidgetsAndCharactersAreKept()
+    {
+        var widgets = CharInfoPresets.All["LegendMUD"]().ToList();
+        var profile = new ConnectionProfile
+        {
+            Name = "Preset",
+            CharInfoWidgets = widgets,
+            Characters = [new() { Name = "Alt" }, new() { Name = "Main", IsDefault = true, EncryptedPassword = CredentialProtector.Protect("s3") }],
+        };
+        ProfileService.Save([new ConnectionProfile { Name = "Other" }, profile]);
+
+        var loaded = ProfileService.Load().Single(p => p.Id == profile.Id);
+        Assert.Equal(widgets.Select(w => (w.Type, w.Label, w.GmcpPackage, w.ValueField, w.MaxField, w.BarColor)),
+                     loaded.CharInfoWidgets!.Select(w => (w.Type, w.Label, w.GmcpPackage, w.ValueField, w.MaxField, w.BarColor)));
+        Assert.Equal(["Alt", "Main"], loaded.Characters.Select(c => c.Name));
+        Assert.Equal("s3", CredentialProtector.Unprotect(loaded.Characters.Single(c => c.IsDefault).EncryptedPassword));
+    }
+
+    [Fact]
     public void SettingsAreSavedAndLoadedBackAndDefaultWhenMissingOrBroken()
     {
         var settings = new ClientSettings { Theme = "Light", TtsRate = 3, AnsiColors = new string?[16] };

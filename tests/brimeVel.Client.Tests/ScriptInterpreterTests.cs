@@ -227,6 +227,12 @@ public class ScriptInterpreterTests
         Assert.False(h.I.FireMacro("f1"));
         Assert.Equal(["cast heal"], h.TakeSent());
         Assert.Equal("#send cast heal", h.I.GetMacros().Single().Body);
+
+        // A key given as the escape sequence a terminal sends is kept under the key's name.
+        h.I.Execute("#macro {\\e[1;5A} {#send north};#macro {\\eOP} {#send help}");
+        Assert.True(h.I.FireMacro("ctrl+up"));
+        Assert.True(h.I.FireMacro("f1"));
+        Assert.Equal(["north", "help"], h.TakeSent());
     }
 
     [Fact]

@@ -41,6 +41,9 @@ public partial class OutputView : UserControl
     /// </summary>
     public static Color GetPaletteColor(int index) => ((SolidColorBrush)Palette[index]).Color;
 
+    /// <summary>The factory colour of a palette slot, whatever custom colours are applied.</summary>
+    public static Color GetDefaultPaletteColor(int index) { var (r, g, b) = BuildDefaultRgb()[index]; return Color.FromRgb(r, g, b); }
+
     /// <summary>
     /// Each entry must be exactly "#RRGGBB". A missing, malformed or too-short array entry falls
     /// back to that slot's default. The palette is static and shared by every OutputView. Runs that

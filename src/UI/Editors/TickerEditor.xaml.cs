@@ -85,9 +85,9 @@ namespace brimeVel.Client.UI.Editors
             // the profile.
             _tickerRoots = EditorTreeBuilder.Build(
                 tickers,
-                category: _ => null,
+                sourceFile: _ => null,
                 label: t => t.Name,
-                brimevelChildren: _brimevelLabel);
+                brimevelLabel: _brimevelLabel);
             TickerTree.ItemsSource = _tickerRoots;
         }
 

@@ -55,7 +55,7 @@ public partial class TriggerEditor : ThemedWindow
         // shows its first 50.
         _roots = EditorTreeBuilder.Build(
             triggers,
-            group: t => t.SourceFile,
+            sourceFile: t => t.SourceFile,
             label: t => t.PatternSource.Length > 50 ? t.PatternSource[..50] + "…" : t.PatternSource,
             brimevelLabel: _brimevelLabel);
 

@@ -54,7 +54,7 @@ public partial class VariableEditor : ThemedWindow
         // brimeVel node.
         _roots = EditorTreeBuilder.Build(
             entries,
-            group: _ => null,
+            sourceFile: _ => null,
             label: v => v.Name,
             brimevelLabel: _brimevelLabel);
 

@@ -197,7 +197,7 @@ public partial class SettingsWindow : ThemedWindow
         var current = CurrentColor(idx);
         // Compared with the picked colour so choosing the default stores null instead of an
         // override.
-        var nord    = OutputView.GetPaletteColor(idx); // factory-default color
+        var nord    = OutputView.GetDefaultPaletteColor(idx); // factory-default color
         var label   = $"{idx}: {AnsiLabels[idx]}";
 
         var dlg = new ColorPickerDialog(label, current, nord) { Owner = this };
@@ -222,7 +222,7 @@ public partial class SettingsWindow : ThemedWindow
             && byte.TryParse(hex[3..5], System.Globalization.NumberStyles.HexNumber, null, out byte g)
             && byte.TryParse(hex[5..7], System.Globalization.NumberStyles.HexNumber, null, out byte b)
             ? Color.FromRgb(r, g, b)
-            : OutputView.GetPaletteColor(idx);
+            : OutputView.GetDefaultPaletteColor(idx);
     }
 
     /// <summary>Returns white or black depending on perceived background lightness.</summary>
