@@ -33,6 +33,9 @@ public class OutputBuffer
         OnLineAdded?.Invoke(line);
     }
 
+    /// <summary>Empties the buffer (#buffer clear).</summary>
+    public void Clear() => _lines.Clear();
+
     public IReadOnlyList<OutputLine> GetAllLines()
     {
         return _lines.ToList();

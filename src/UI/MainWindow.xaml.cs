@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     /// version. If that attribute is absent, the three-part assembly version is used, then a fixed
     /// fallback.
     /// </summary>
-    private static readonly string _appVersion =
+    internal static readonly string _appVersion =
         Assembly.GetExecutingAssembly()
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion.Split('+')[0]
@@ -87,6 +87,7 @@ public partial class MainWindow : Window
         // Wire the toolbar's profile dropdown to the cross-tab lookup so the
         // "already connected" marker and the jump-to-existing-tab semantics work.
         TopToolbarControl.FindOpenTab = FindOpenTabForProfile;
+        TopToolbarControl.SettingsClosed += ReapplySettings;
         TopToolbarControl.AlreadyOpenRequested += (tab) =>
         {
             if (_tabItems.TryGetValue(tab, out var tabItem))
@@ -373,7 +374,12 @@ public partial class MainWindow : Window
         // saved or cancelled.
         var dialog = new SettingsWindow { Owner = this };
         dialog.ShowDialog();
+        ReapplySettings();
+    }
 
+    /// <summary>Also run when the toolbar's Settings window closes.</summary>
+    private void ReapplySettings()
+    {
         // Reload the settings so future tabs read the fresh copy, and
         // re-apply them to every open tab.
         _appSettings = SettingsService.Load();

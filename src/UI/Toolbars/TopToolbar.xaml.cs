@@ -419,11 +419,15 @@ namespace brimeVel.Client.UI.Toolbars
             }
         }
 
+        /// <summary>Raised after the Settings window closes, so the host applies what was saved.</summary>
+        public event Action? SettingsClosed;
+
         private void OnOpenSettings(object sender, RoutedEventArgs e)
         {
             var win = new SettingsWindow();
             win.Owner = System.Windows.Application.Current.MainWindow;
             win.ShowDialog();
+            SettingsClosed?.Invoke();
         }
 
         /// <summary>
