@@ -37,7 +37,7 @@ public class ConnectionProfile : INotifyPropertyChanged
     public bool StrictTelnet { get; set; }
     public bool Utf8Negotiation { get; set; } = true;
     public string TelnetTerminalType { get; set; } = "brimeVel";
-    public bool LocalEcho { get; set; }
+    public bool LocalEcho { get; set; } = true;
     public bool PacketPatch { get; set; }
     public int PacketPatchDelayMs { get; set; } = 50;
 
