@@ -83,8 +83,15 @@ public class ConnectionTests
         Assert.StartsWith("Connection failed", error);
     }
 
-    [Fact]
-    public async Task TelnetCommandsInOneReadLoseNoBytes()
+    /// <summary>
+    /// Telnet commands followed by more bytes in the same read: IAC WILL GMCP then IAC WILL MCCP2,
+    /// a prompt ended by IAC GA then text, two GMCP packets in a row. Plain, and again inside an
+    /// MCCP2-compressed stream.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TelnetCommandsInOneReadLoseNoBytes(bool compressed)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -94,26 +101,34 @@ public class ConnectionTests
         {
             using var client = await listener.AcceptTcpClientAsync();
             var stream = client.GetStream();
-            // IAC WILL GMCP, IAC WILL MCCP2, a prompt ended by IAC GA, a line, two GMCP packets: one write.
             byte[] gmcp1 = [255, 250, 201, .. "Room.Info {}"u8, 255, 240];
             byte[] gmcp2 = [255, 250, 201, .. "Char.Vitals {}"u8, 255, 240];
-            await stream.WriteAsync((byte[])[255, 251, 201, 255, 251, 86, .. "hp>"u8, 255, 249, .. "Next line\r\n"u8, .. gmcp1, .. gmcp2, .. "end\r\n"u8]);
+            byte[] payload = [.. "hp>"u8, 255, 249, .. "Next line\r\n"u8, .. gmcp1, .. gmcp2, .. "end\r\n"u8];
+            await stream.WriteAsync((byte[])[255, 251, 201, 255, 251, 86]);
             var buf = new byte[64];
             int n = 0;
             while (n < 6) n += await stream.ReadAsync(buf.AsMemory(n));
             offers.Add(buf[..n]);
+            if (compressed)
+            {
+                await stream.WriteAsync((byte[])[255, 250, 86, 255, 240]);
+                using var zlib = new System.IO.Compression.ZLibStream(stream, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true);
+                await zlib.WriteAsync(payload);
+                await zlib.FlushAsync();
+            }
+            else await stream.WriteAsync(payload);
             await Task.Delay(500);
         });
 
         await using var connection = new MudConnection();
         var rec = new Recorder(connection);
-        var profile = new ConnectionProfile { Mccp = false, GaEorPrompt = true };
+        var profile = new ConnectionProfile { Mccp = compressed, GaEorPrompt = true };
         await connection.ConnectAsync("127.0.0.1", port, profile);
 
+        Assert.True(offers.TryTake(out var answers, Wait));
+        Assert.Equal(new byte[] { 255, 253, 201, 255, compressed ? (byte)253 : (byte)254, 86 }, answers[..6]);
         Assert.Equal("hp>", Recorder.Next(rec.Prompts, _ => true));
         Assert.Equal("Next line", Recorder.Next(rec.Lines, _ => true));
-        Assert.True(offers.TryTake(out var answers, Wait));
-        Assert.Equal(new byte[] { 255, 253, 201, 255, 254, 86 }, answers[..6]);
         Assert.True(rec.Gmcp.TryTake(out var first, Wait));
         Assert.True(rec.Gmcp.TryTake(out var second, Wait));
         Assert.Equal(("Room.Info", "Char.Vitals"), (first.Package, second.Package));
