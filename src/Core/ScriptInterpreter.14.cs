@@ -86,8 +86,8 @@ public sealed partial class ScriptInterpreter
 
     private void ExecMessage(ScriptCommand cmd)
     {
-        if (cmd.Args.Count < 1) { Warn(cmd, "requires {type} [text|on|off]"); return; }
-        string type = SubstituteAll(cmd.Args[0]).ToLowerInvariant();
+        string type = cmd.Args.Count > 0 ? SubstituteAll(cmd.Args[0]).ToLowerInvariant() : string.Empty;
+        if (type.Length == 0) { Warn(cmd, "requires {type} [text|on|off]"); return; }
         bool enabled = !_messageEnabled.TryGetValue(type, out var e) || e;
         string text = cmd.Args.Count > 1 ? JoinArgs(cmd, 1) : string.Empty;
         switch (text.ToLowerInvariant())
@@ -229,7 +229,7 @@ public sealed partial class ScriptInterpreter
                 _findPathPos = 0;
                 break;
             case "zip":
-                Echo($"[Path] {ZipPath(_findPath.Select(s => s.Forward))}");
+                Echo($"[Path] {ZipPath(_findPath.Select(s => s.Forward).ToList())}");
                 break;
             case "save":
             {
@@ -306,19 +306,20 @@ public sealed partial class ScriptInterpreter
         else action();
     }
 
-    /// <summary>Writes steps as a speedwalk: n;n;n;e → 3ne.</summary>
-    private static string ZipPath(IEnumerable<string> steps)
+    /// <summary>Writes steps as a speedwalk: n;n;n;e → 3ne (joined with ';' when a step is not a short direction).</summary>
+    private static string ZipPath(IReadOnlyList<string> steps)
     {
-        var sb = new StringBuilder();
+        var runs = new List<string>();
         string? last = null;
         int count = 0;
         foreach (var step in steps.Append(null))
         {
             if (step == last) { count++; continue; }
-            if (last is not null) sb.Append(count > 1 ? $"{count}{last}" : last).Append(last.Length > 2 ? ";" : "");
+            if (last is not null) runs.Add(count > 1 ? $"{count}{last}" : last);
             last = step;
             count = 1;
         }
-        return sb.ToString().TrimEnd(';');
+        bool shortDirections = steps.All(d => ReverseDir(d) is not null);
+        return string.Join(shortDirections ? "" : ";", runs);
     }
 }

@@ -207,6 +207,8 @@ public class ScriptInterpreterTests
         h.I.Execute("#path create;n;e;say hi;#path stop;e");
         h.TakeSent();
 
+        h.I.Execute("#path insert {e} {w};#path zip;#path delete");
+        Assert.Equal("[Path] n2e", h.TakeShown().Last());
         h.I.Execute("#path save {way};#path run");
         Assert.Equal(["n", "e"], h.TakeSent());
         Assert.Equal("n;e", h.I.Variables.Get("way"));
