@@ -71,6 +71,7 @@ public sealed class MudConnection : IAsyncDisposable
     private bool _gaEorPrompt;
     private bool _packetPatch;
     private int  _packetPatchDelayMs;
+    private string _terminalType = "brimeVel"; // TTYPE reply, from the profile
 
     // Negotiated per-session state
     private bool _mccpActive;
@@ -93,6 +94,7 @@ public sealed class MudConnection : IAsyncDisposable
     private bool _inSubneg; // true while inside an SB ... SE block (across read boundary)
     private byte _subnegOpt; // option code of the current SB block
     private readonly List<byte> _subnegBuf = new();
+    private byte[] _pendingTelnet = []; // plain path: an unfinished telnet command, finished by the next read
 
     // Strips complete MXP tags (<…>), comments (<!--…--> / <!ELEMENT …>),
     // and orphaned closing tags (</tag>) that arrive in separate server messages.
@@ -151,6 +153,7 @@ public sealed class MudConnection : IAsyncDisposable
         _useSsl            = profile?.UseSsl ?? false;
         _sslAllowUntrusted = profile?.SslAllowUntrusted ?? true;
         _charsetEnabled    = profile?.Utf8Negotiation ?? true;
+        _terminalType      = string.IsNullOrWhiteSpace(profile?.TelnetTerminalType) ? "brimeVel" : profile.TelnetTerminalType;
 
         _mccpActive = false;
         _mxpActive  = false;
@@ -162,6 +165,7 @@ public sealed class MudConnection : IAsyncDisposable
         _mccpInflateTask = null;
         _inSubneg        = false;
         _subnegBuf.Clear();
+        _pendingTelnet   = [];
 
         _log.LogInformation("Connecting to {Host}:{Port}  MCCP={Mccp} MXP={Mxp} NAWS={Naws} GA/EOR={Ga}",
             host, port, _mccpEnabled, _mxpEnabled, _nawsEnabled, _gaEorPrompt);
@@ -300,10 +304,14 @@ public sealed class MudConnection : IAsyncDisposable
                 }
                 else
                 {
-                    int mccpStart = await ProcessBytesAsync(buf, read, lineBuffer, ct);
+                    // Finish a telnet command left unfinished by the previous read.
+                    byte[] data = _pendingTelnet.Length > 0 ? [.. _pendingTelnet, .. buf.AsSpan(0, read)] : buf;
+                    int count = _pendingTelnet.Length + read;
+                    _pendingTelnet = [];
+                    int mccpStart = await ProcessBytesAsync(data, count, lineBuffer, ct);
                     // If MCCP signal arrived mid-buffer, hand any remaining bytes to the pipe.
-                    if (_mccpActive && mccpStart >= 0 && mccpStart < read)
-                        await _mccpPipe!.Writer.WriteAsync(buf.AsMemory(mccpStart, read - mccpStart), ct);
+                    if (_mccpActive && mccpStart >= 0 && mccpStart < count)
+                        await _mccpPipe!.Writer.WriteAsync(data.AsMemory(mccpStart, count - mccpStart), ct);
                 }
             }
         }
@@ -369,8 +377,9 @@ public sealed class MudConnection : IAsyncDisposable
 
     private async Task<int> HandleTelnetAsync(byte[] buf, int len, int start, StringBuilder lineBuffer, CancellationToken ct)
     {
-        // Need at least IAC + command byte
-        if (start + 1 >= len) return len; // wait for more data next read
+        // Need at least IAC + command byte (and the option byte of WILL/WONT/DO/DONT)
+        if (start + 1 >= len || buf[start + 1] is WILL or WONT or DO or DONT && start + 2 >= len)
+            return KeepUnfinished(buf, start, len); // wait for more data next read
 
         byte cmd = buf[start + 1];
 
@@ -567,7 +576,7 @@ public sealed class MudConnection : IAsyncDisposable
     {
         // sbData = position of option byte (start+2)
         int sbData = start + 2;
-        if (sbData >= len) return len; // need more data
+        if (sbData >= len) return KeepUnfinished(buf, start, len); // need more data
 
         byte opt = buf[sbData];
 
@@ -576,6 +585,7 @@ public sealed class MudConnection : IAsyncDisposable
         int pos = sbData + 1;
         while (pos + 1 < len && !(buf[pos] == IAC && buf[pos + 1] == SE))
             pos++;
+        if (pos + 1 >= len) return KeepUnfinished(buf, start, len); // IAC SE comes with a later read
 
         int afterSb  = pos + 2;   // byte after IAC SE
 
@@ -596,7 +606,7 @@ public sealed class MudConnection : IAsyncDisposable
             // Data byte at sbData+1; a value of 1 means SEND.
             if (pos - (sbData + 1) > 0 && buf[sbData + 1] == 1)
             {
-                byte[] name    = Encoding.ASCII.GetBytes("brimeVel");
+                byte[] name    = Encoding.ASCII.GetBytes(_terminalType);
                 byte[] reply   = new byte[4 + name.Length + 2];
                 reply[0] = IAC; reply[1] = SB; reply[2] = OPT_TTYPE; reply[3] = 0; // IS
                 Buffer.BlockCopy(name, 0, reply, 4, name.Length);
@@ -610,7 +620,7 @@ public sealed class MudConnection : IAsyncDisposable
                 {
                     _log.LogError(sendEx, "SendTtype failed");
                 }
-                _log.LogDebug("Sent IAC SB TTYPE IS brimeVel");
+                _log.LogDebug("Sent IAC SB TTYPE IS {TerminalType}", _terminalType);
             }
         }
 
@@ -655,6 +665,13 @@ public sealed class MudConnection : IAsyncDisposable
         return afterSb;
     }
 
+    /// <summary>Keeps the bytes of an unfinished telnet command for the next read; returns <paramref name="len"/>.</summary>
+    private int KeepUnfinished(byte[] buf, int start, int len)
+    {
+        _pendingTelnet = buf[start..len];
+        return len;
+    }
+
     // ── MCCP2 ─────────────────────────────────────────────────────────────────
 
     private async Task StartMccpAsync(StringBuilder preCompressBuffer, CancellationToken ct)
@@ -690,7 +707,7 @@ public sealed class MudConnection : IAsyncDisposable
                 if (n == 0) break;
 
                 // Process decompressed bytes through the full telnet/MXP layer
-                ProcessPlainBytes(decompressed, n, lineBuffer);
+                await ProcessPlainBytesAsync(decompressed, n, lineBuffer, ct);
             }
         }
         catch (OperationCanceledException) { _log.LogDebug("MCCP inflate cancelled"); }
@@ -711,7 +728,7 @@ public sealed class MudConnection : IAsyncDisposable
     /// Process already-decompressed bytes (after MCCP inflate)
     /// through the telnet + MXP layer.
     /// </summary>
-    private void ProcessPlainBytes(byte[] buf, int count, StringBuilder lineBuffer)
+    private async Task ProcessPlainBytesAsync(byte[] buf, int count, StringBuilder lineBuffer, CancellationToken ct)
     {
         int i = 0;
 
@@ -723,10 +740,7 @@ public sealed class MudConnection : IAsyncDisposable
                 if (i + 1 < count && buf[i] == IAC && buf[i + 1] == SE)
                 {
                     // End of subneg block — dispatch based on option type
-                    if (_subnegOpt == OPT_GMCP && _gmcpActive && _subnegBuf.Count > 0)
-                        ParseAndFireGmcp(_subnegBuf.ToArray(), 0, _subnegBuf.Count);
-                    else if (_subnegOpt == OPT_CHARSET && _subnegBuf.Count > 0)
-                        HandleCharsetReply(_subnegBuf.ToArray(), 0, _subnegBuf.Count);
+                    DispatchSubnegotiation(_subnegOpt);
                     _subnegBuf.Clear();
                     _inSubneg = false;
                     i += 2; // skip IAC SE; main loop resumes at next byte
@@ -760,7 +774,13 @@ public sealed class MudConnection : IAsyncDisposable
                     i += 2;
                 }
                 else if (cmd == IAC) { lineBuffer.Append((char)0xFF); i += 2; }
-                else if (cmd is WILL or WONT or DO or DONT) { i += (i + 2 < count) ? 3 : 2; }
+                else if (cmd is WILL or WONT or DO or DONT)
+                {
+                    if (i + 2 < count)
+                        await (cmd switch { WILL => OnWillAsync(buf[i + 2], ct), WONT => OnWontAsync(buf[i + 2], ct),
+                                            DO => OnDoAsync(buf[i + 2], ct), _ => OnDontAsync(buf[i + 2], ct) });
+                    i += (i + 2 < count) ? 3 : 2;
+                }
                 else if (cmd == SB)
                 {
                     i += 2; // skip IAC SB
@@ -772,11 +792,7 @@ public sealed class MudConnection : IAsyncDisposable
                     {
                         if (i + 1 < count && buf[i] == IAC && buf[i + 1] == SE)
                         {
-                            // Dispatch GMCP packets and CHARSET replies
-                            if (opt2 == OPT_GMCP && _gmcpActive && _subnegBuf.Count > 0)
-                                ParseAndFireGmcp(_subnegBuf.ToArray(), 0, _subnegBuf.Count);
-                            else if (opt2 == OPT_CHARSET && _subnegBuf.Count > 0)
-                                HandleCharsetReply(_subnegBuf.ToArray(), 0, _subnegBuf.Count);
+                            DispatchSubnegotiation(opt2);
                             _subnegBuf.Clear();
                             i += 2; // skip IAC SE
                             sbDone = true;
@@ -804,6 +820,17 @@ public sealed class MudConnection : IAsyncDisposable
             }
             i++;
         }
+    }
+
+    /// <summary>Dispatches a finished SB block of the MCCP path (GMCP, CHARSET, MSDP, MSSP), held in _subnegBuf.</summary>
+    private void DispatchSubnegotiation(byte opt)
+    {
+        if (_subnegBuf.Count == 0) return;
+        byte[] data = _subnegBuf.ToArray();
+        if (opt == OPT_GMCP && _gmcpActive) ParseAndFireGmcp(data, 0, data.Length);
+        else if (opt == OPT_CHARSET)        HandleCharsetReply(data, 0, data.Length);
+        else if (opt == OPT_MSDP)           ParseAndFireMsdp(data, 0, data.Length);
+        else if (opt == OPT_MSSP)           ParseAndFireMssp(data, 0, data.Length);
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────

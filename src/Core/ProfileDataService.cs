@@ -16,6 +16,7 @@ public class ProfileData
     public Dictionary<string, string> Macros     { get; set; } = [];
     public Dictionary<string, string> MacroEngines { get; set; } = []; // non-TinTin engine overrides
     public List<EventRecord>    Events     { get; set; } = [];
+    public List<TickerDefinition> Tickers  { get; set; } = [];
 }
 
 public record AliasRecord(string Name, string Body, string Class, string Engine = "TinTin");
@@ -85,6 +86,8 @@ public static class ProfileDataService
             Events = interpreter.GetEvents()
                 .Select(e => new EventRecord(e.Name, e.Body, e.Class))
                 .ToList(),
+
+            Tickers = interpreter.GetTickers().ToList(),
         };
 
         // Overwrites the whole file; a failure midway can leave it truncated, which Load then
@@ -97,12 +100,15 @@ public static class ProfileDataService
     public static void Apply(ProfileData data, ScriptInterpreter interpreter)
     {
         // Passing null as the source marks restored definitions as user-created, so a later Save
-        // writes them back.
+        // writes them back. Triggers and events the session already holds (a reconnect in the same
+        // tab) are not added again; aliases, variables and macros are keyed and replace themselves.
         foreach (var a in data.Aliases)
             interpreter.Aliases.Define(a.Name, a.Body, a.Class, null, a.Engine);
 
+        var heldTriggers = interpreter.Triggers.GetAll();
         foreach (var t in data.Triggers)
-            if (t.Regex is null)
+            if (heldTriggers.Any(h => h.PatternSource == t.Pattern && h.Action == t.Action && h.Class == t.Class)) continue;
+            else if (t.Regex is null)
                 interpreter.Triggers.Add(t.Pattern, t.Action, t.IsGag, t.Priority, t.Class, null, t.Engine);
             else
                 interpreter.Triggers.Add(t.Pattern, new System.Text.RegularExpressions.Regex(t.Regex,
@@ -120,8 +126,17 @@ public static class ProfileDataService
         }
 
         // Events go through the interpreter so subscriptions are set up correctly
+        var heldEvents = interpreter.GetEvents();
         foreach (var e in data.Events)
-            interpreter.Execute($"#event {{{e.Name}}} {{{e.Body}}}");
+            if (!heldEvents.Any(h => h.Name == e.Name && h.Body == e.Body))
+                interpreter.Execute($"#event {{{e.Name}}} {{{e.Body}}}");
+
+        // A ticker replaces the one of the same name; a paused one stays paused.
+        foreach (var t in data.Tickers)
+        {
+            interpreter.CreateTicker(t.Name, t.Body, t.Seconds, t.Engine, t.Class);
+            if (!t.Enabled) interpreter.SetTickerEnabled(t.Name, false);
+        }
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────

@@ -242,7 +242,10 @@ public sealed partial class ScriptInterpreter
     {
         if (cmd.Args.Count < 1)
         {
-            Warn(cmd, "requires {name}");
+            var variables = Variables.GetAll();
+            if (variables.Count == 0) { Echo("[Variable] No variables defined."); return; }
+            foreach (var kv in variables)
+                Echo($"  #variable {{{kv.Key}}} {{{kv.Value}}}");
             return;
         }
 

@@ -120,12 +120,18 @@ public sealed partial class ScriptInterpreter
         }
         if (cmd.Args.Count < 2) { Warn(cmd, "requires {name} {commands}"); return; }
         _buttons[SubstituteAll(cmd.Args[0])] = (cmd.Args[1], _currentClass);
+        ButtonsChanged?.Invoke();
     }
+
+    /// <summary>The #button buttons, by name, with the commands each runs.</summary>
+    public IReadOnlyList<(string Name, string Command)> GetButtons() =>
+        _buttons.Select(kv => (kv.Key, kv.Value.Command)).ToList();
 
     private void ExecUnbutton(ScriptCommand cmd)
     {
         if (cmd.Args.Count < 1) { Warn(cmd, "requires {name}"); return; }
         _buttons.Remove(SubstituteAll(cmd.Args[0]));
+        ButtonsChanged?.Invoke();
     }
 
     // ---- #scan {pattern} — search the whole scrollback ----------------------

@@ -27,6 +27,8 @@ public sealed partial class ScriptInterpreter
     public IReadOnlyList<LoadedScript> LoadedScripts => _loadedScripts.AsReadOnly();
 
     public event Action? TickersChanged;
+    /// <summary>Raised when #button buttons are added or removed.</summary>
+    public event Action? ButtonsChanged;
     public event Action? DelaysChanged;
 
     /// <summary>Invokes a callback on the UI thread.</summary>

@@ -277,12 +277,21 @@ public sealed partial class ScriptInterpreter
     {
         if (string.IsNullOrWhiteSpace(script)) return;
 
-        foreach (var cmd in _parser.Parse(script))
+        _executeDepth++;
+        try
         {
-            ExecuteCommand(cmd);
-            // Break and Return stop the rest of this block. Continue is not checked here, so the
-            // remaining commands still run and the enclosing loop handles it.
-            if (_signal is FlowSignal.Break or FlowSignal.Return) return;
+            foreach (var cmd in _parser.Parse(script))
+            {
+                ExecuteCommand(cmd);
+                // Break, Continue and Return stop the rest of this block; the enclosing loop or
+                // function clears them.
+                if (_signal != FlowSignal.None) return;
+            }
+        }
+        finally
+        {
+            // A #return outside a function halts the outermost block only, not later input.
+            if (--_executeDepth == 0 && _functionDepth == 0 && _signal == FlowSignal.Return) _signal = FlowSignal.None;
         }
     }
 

@@ -60,6 +60,7 @@ public sealed partial class ScriptInterpreter
                 Echo("[Kill] Macros cleared."); return;
             case "button" or "buttons":
                 _buttons.Clear();
+                ButtonsChanged?.Invoke();
                 Echo("[Kill] Buttons cleared."); return;
             default:
                 // treat as a label — try undelay then unticker
@@ -83,6 +84,7 @@ public sealed partial class ScriptInterpreter
         foreach (var label in _delays.Keys.ToList()) ExecUndelay(label);
         _macros.Clear();
         _buttons.Clear();
+        ButtonsChanged?.Invoke();
     }
 
     // ── Events API ────────────────────────────────────────────────────────────
@@ -507,7 +509,7 @@ public sealed partial class ScriptInterpreter
         Variables.Set(varPrefix, json);
 
         // 1b — expose sub-field scalars so ${gmcp[room][info][num]} works for strings/numbers
-        if (string.IsNullOrWhiteSpace(json)) return;
+        if (!string.IsNullOrWhiteSpace(json))
         try
         {
             using var doc = System.Text.Json.JsonDocument.Parse(json);
@@ -679,6 +681,9 @@ public sealed partial class ScriptInterpreter
                         i++; continue;
                 }
             }
+            // "*" matches anything, not captured; a leading "^" and a trailing "$" anchor the pattern
+            if (c == '*') { sb.Append(".*"); continue; }
+            if ((c == '^' && i == 0) || (c == '$' && i == pattern.Length - 1)) { sb.Append(c); continue; }
             // escape regex metachar
             if (@".^$+?{}()[]|\".Contains(c)) sb.Append('\\');
             sb.Append(c);

@@ -207,6 +207,7 @@ namespace brimeVel.Client.Core
             }
 
             Echo($"[Map] Flag '{flag}' {(set ? "set" : "unset")} on room {room.Id}.");
+            MapUpdated?.Invoke();
         }
 
         private void ExecMapWeight(ScriptCommand cmd)
@@ -357,6 +358,7 @@ namespace brimeVel.Client.Core
             // map standing in the target room. If Execute throws, the restore is skipped and the
             // target stays current.
             ActiveMap.CurrentRoomId = saved;
+            MapUpdated?.Invoke();
         }
 
 
@@ -409,6 +411,7 @@ namespace brimeVel.Client.Core
                     Echo($"[Map] Unknown exit property '{prop}'.");
                     break;
             }
+            MapUpdated?.Invoke();
         }
 
         private void ExecMapDelete(ScriptCommand cmd)

@@ -196,7 +196,14 @@ public sealed partial class ScriptInterpreter
 
     private void ExecAlias(ScriptCommand cmd)
     {
-        if (cmd.Args.Count < 1) { Warn(cmd, "requires {name} {body}"); return; }
+        if (cmd.Args.Count < 1)
+        {
+            var aliases = Aliases.GetAll();
+            if (aliases.Count == 0) { Echo("[Alias] No aliases defined."); return; }
+            foreach (var a in aliases)
+                Echo($"  #alias {{{a.Name}}} {{{a.Body}}}");
+            return;
+        }
 
         string name = SubstituteAll(cmd.Args[0]);
         string body = cmd.Args.Count > 1 ? cmd.Args[1] : string.Empty;
@@ -479,9 +486,9 @@ public sealed partial class ScriptInterpreter
     /// <summary>
     /// Programmatic #ticker — runs <paramref name="body"/> every
     /// <paramref name="seconds"/> seconds under <paramref name="name"/>,
-    /// replacing any ticker with the same name.
+    /// replacing any ticker with the same name, in <paramref name="className"/> or else the current class.
     /// </summary>
-    public void CreateTicker(string name, string body, double seconds, string engine = "TinTin")
+    public void CreateTicker(string name, string body, double seconds, string engine = "TinTin", string? className = null)
     {
         ExecUnticker(name); // replace any ticker with the same name
         // Fractions of a millisecond are truncated. A zero or negative value reaches the timer
@@ -495,7 +502,7 @@ public sealed partial class ScriptInterpreter
             ExecuteEngineScript(body, Triggers, Variables, engine);
         }, null, ms, ms);
         _tickers[name] = timer;
-        _tickerData[name] = (body, seconds, _currentClass, engine, true);
+        _tickerData[name] = (body, seconds, className ?? _currentClass, engine, true);
         TickersChanged?.Invoke();
     }
 

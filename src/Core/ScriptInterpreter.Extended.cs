@@ -667,6 +667,14 @@ public sealed partial class ScriptInterpreter
         }
     }
 
+    /// <summary>Starts the session log at <paramref name="path"/>, appending, as #log append does
+    /// (with timestamps as #log timestamp sets them); a connection profile's Logging options use it.</summary>
+    public void StartLog(string path, bool timestamp)
+    {
+        _logTimestamp = timestamp;
+        OpenLog(ResolvePath(path), append: true);
+    }
+
     private void OpenLog(string path, bool append)
     {
         // Any open log is closed before opening another, so only one writer is ever held; if the

@@ -13,6 +13,7 @@ public sealed partial class ScriptInterpreter
 
     // ── Internal script-state flags ───────────────────────────────────────────
     private FlowSignal       _signal;
+    private int              _executeDepth; // nesting of Execute calls
     private bool             _lastIfTaken;
     private bool             _dynamicGagRequested;
     private string?          _dynamicLineOverride;
@@ -124,6 +125,7 @@ public sealed partial class ScriptInterpreter
                 foreach (var tk in tickerKeys) ExecUnticker(tk);
                 var buttonKeys = _buttons.Where(kv => string.Equals(kv.Value.ClassName, classArg, StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Key).ToList();
                 foreach (var bk in buttonKeys) _buttons.Remove(bk);
+                if (buttonKeys.Count > 0) ButtonsChanged?.Invoke();
                 _log.LogDebug("Class {Op}: {Class}  ({A} aliases, {T} triggers, {V} vars, {F} fns, {E} events, {Tk} tickers, {B} buttons)",
                     op, classArg, a, t, v, fnKeys.Count, evCount, tickerKeys.Count, buttonKeys.Count);
                 // The active class is cleared only when it is the one removed. Otherwise new items

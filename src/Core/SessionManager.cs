@@ -72,6 +72,7 @@ public sealed class SessionManager : IAsyncDisposable
     // recorded server line.  Kept as a small circular buffer so interleaved
     // icon-status lines (e.g. "*poisoned* [ Af*A-**]" in BatMUD's GMCP mode)
     // do not reset the check and allow a subsequent duplicate to slip through.
+    // Sending input clears it, so the reply to a repeated command is shown.
     private readonly string[] _dedupBuf = new string[5];
     private int _dedupHead = 0;
 
@@ -222,9 +223,9 @@ public sealed class SessionManager : IAsyncDisposable
             if (raw.Length > 0) RecordServerLine(raw);
 
             if (_uiContext != null)
-                _uiContext.Post(_ => Interpreter.ProcessOutput(raw, isPrompt: true), null);
+                _uiContext.Post(_ => { Interpreter.ProcessOutput(raw, isPrompt: true); Interpreter.FlushPaneBuffers(); }, null);
             else
-                Interpreter.ProcessOutput(raw, isPrompt: true);
+            { Interpreter.ProcessOutput(raw, isPrompt: true); Interpreter.FlushPaneBuffers(); }
         };
 
         // ── Scripting engine UI dispatcher ────────────────────────────────
@@ -341,6 +342,10 @@ public sealed class SessionManager : IAsyncDisposable
                 Handle();
         };
 
+        // ── MSDP channel: #event {IAC SB MSDP} gets %0 variable, %1 data, %2 plain
+        Connection.MsdpDataReceived += (variable, data) =>
+            PostToUi(() => Interpreter.FireEvent("IAC SB MSDP", [variable, data, StripAnsi(data)]));
+
         // ── Errors ──────────────────────────────────────────────────────────
         Connection.ErrorOccurred += msg =>
         {
@@ -355,8 +360,12 @@ public sealed class SessionManager : IAsyncDisposable
                                    CharacterCredential? autoLogin = null,
                                    CancellationToken ct = default)
     {
+        // Callers do not await this task, so the error is shown in the tab's output.
         if (string.IsNullOrWhiteSpace(profile.Host))
-            throw new InvalidOperationException($"No host configured. Set a host in the connection profile.");
+        {
+            _parser.Parse("\x1b[31m[Error] No host configured. Set a host in the connection profile.\x1b[0m");
+            return;
+        }
 
         ActiveProfile = profile;
         OnProfileLoading?.Invoke(profile);
@@ -377,8 +386,12 @@ public sealed class SessionManager : IAsyncDisposable
         // Apply per-profile data (aliases, triggers, variables).
         ProfileDataService.Apply(ProfileDataService.Load(profile.Id), Interpreter);
 
-        if (autoLogin is not null)
-            WireAutoLogin(autoLogin, profile.LoginNamePrompt, profile.LoginPasswordPrompt);
+        // The profile's Logging options start the session log, as #log append does.
+        if (profile.LogEnabled && !string.IsNullOrWhiteSpace(profile.LogPath))
+            Interpreter.StartLog(profile.LogPath, profile.LogTimestamp);
+
+        Action? unwireAutoLogin = autoLogin is null ? null
+            : WireAutoLogin(autoLogin, profile.LoginNamePrompt, profile.LoginPasswordPrompt);
 
         _parser.Parse($"\x1b[33m[Connecting to {profile.Host}:{profile.Port}…]\x1b[0m");
 
@@ -397,6 +410,11 @@ public sealed class SessionManager : IAsyncDisposable
             PersistUseSslDisabled(profile.Id);
 
             await Connection.ConnectAsync(profile.Host, profile.Port, profile, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            // A failed connect raises no Disconnected: leave no auto-login handler behind.
+            if (!IsConnected) unwireAutoLogin?.Invoke();
         }
     }
 
@@ -418,14 +436,16 @@ public sealed class SessionManager : IAsyncDisposable
     /// Watches incoming lines for the login prompts and sends credentials
     /// automatically: the character name when a line contains the name
     /// prompt, the password when a line contains the password prompt.
-    /// The line handler is removed once both are sent or on disconnect.
+    /// Prompts ended by GA/EOR are watched too, in both prompt modes.
+    /// The line handler is removed once both are sent or on disconnect;
+    /// the returned action removes it as well.
     /// </summary>
-    private void WireAutoLogin(CharacterCredential cred, string namePrompt, string passwordPrompt)
+    private Action? WireAutoLogin(CharacterCredential cred, string namePrompt, string passwordPrompt)
     {
         bool matchName     = !string.IsNullOrWhiteSpace(namePrompt);
         bool matchPassword = !string.IsNullOrWhiteSpace(passwordPrompt);
 
-        if (!matchName && !matchPassword) return;
+        if (!matchName && !matchPassword) return null;
 
         bool nameSent = false, passwordSent = false;
 
@@ -443,20 +463,28 @@ public sealed class SessionManager : IAsyncDisposable
             }
             if (nameSent || !matchName)
                 if (passwordSent || !matchPassword)
-                    Connection.LineReceived -= Handler;
+                    Disconnected();
         }
 
         void Disconnected()
         {
-            Connection.LineReceived -= Handler;
-            Connection.Disconnected  -= Disconnected;
+            Connection.LineReceived   -= Handler;
+            Connection.PromptReceived -= Handler;
+            Connection.Disconnected   -= Disconnected;
         }
 
-        Connection.LineReceived += Handler;
-        Connection.Disconnected += Disconnected;
+        Connection.LineReceived   += Handler;
+        Connection.PromptReceived += Handler;
+        Connection.Disconnected   += Disconnected;
+        return Disconnected;
     }
 
-    public void SendInput(string text) => Interpreter.ProcessInput(text);
+    public void SendInput(string text)
+    {
+        Array.Clear(_dedupBuf, 0, _dedupBuf.Length);
+        Interpreter.ProcessInput(text);
+        Interpreter.FlushPaneBuffers();
+    }
 
     public void Disconnect() => Connection.Disconnect();
 

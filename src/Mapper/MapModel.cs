@@ -554,6 +554,8 @@ public class MapModel
     public void Reset()
     {
         Rooms.Clear();
+        Landmarks.Clear();
+        Terrains.Clear();
         CurrentRoomId = null;
         DisplayCenterRoomId = null;
         DisplayZ = 0;
@@ -572,6 +574,8 @@ public class MapModel
         foreach (var (k, v) in other.Rooms) Rooms[k] = v;
         Landmarks.Clear();
         foreach (var (k, v) in other.Landmarks) Landmarks[k] = v;
+        Terrains.Clear();
+        foreach (var (k, v) in other.Terrains) Terrains[k] = v;
         CurrentRoomId = other.CurrentRoomId;
         DisplayCenterRoomId = other.DisplayCenterRoomId;
         DisplayZ = other.DisplayZ;

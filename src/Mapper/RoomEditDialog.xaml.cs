@@ -140,6 +140,7 @@ public partial class RoomEditDialog : ThemedWindow
             doorCombo.Items.Add("Open");
             doorCombo.Items.Add("Closed");
             doorCombo.Items.Add("Locked");
+            doorCombo.Items.Add("Hidden");
             // The combo items are listed in the order of the DoorState values, since the enum is
             // cast straight to the index here and cast back in Save_Click.
             doorCombo.SelectedIndex = (int)exit.Door;

@@ -338,7 +338,7 @@ public partial class MainWindow : Window
 
         // A null result means the key combination has no macro name, so the event stays unhandled
         // and normal input proceeds.
-        var macroName = MacroKeys.ToMacroName(e.Key, Keyboard.Modifiers);
+        var macroName = MacroKeys.ToMacroName(e.Key == Key.System ? e.SystemKey : e.Key, Keyboard.Modifiers);
         if (macroName == null) return;
 
         // The key is consumed only when a macro actually fired. Unbound keys keep reaching the

@@ -2,6 +2,8 @@
 // against a real telnet peer on this machine: GMCP offer, name and password prompts (echo off for
 // the password, prompts ended by IAC GA), ANSI-coloured room text, GMCP Char.Vitals and Room.Info,
 // answers to say, look and unknown words, and quit. It can serve TLS with a self-signed certificate.
+// It writes each GMCP packet in two pieces, as a network may deliver it, and asks the client's
+// terminal type (TTYPE), keeping the answers in TerminalTypes.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -14,7 +16,7 @@ namespace brimeVel.StandIns;
 public sealed class StandInMudServer : IDisposable
 {
     private const byte IAC = 255, WILL = 251, WONT = 252, DO = 253, DONT = 254, SB = 250, SE = 240, GA = 249;
-    private const byte ECHO = 1, GMCP = 201;
+    private const byte ECHO = 1, TTYPE = 24, GMCP = 201;
 
     private readonly TcpListener _listener;
     private readonly X509Certificate2? _certificate;
@@ -24,6 +26,9 @@ public sealed class StandInMudServer : IDisposable
 
     /// <summary>Lines the clients typed, in order (passwords included), for whoever runs it.</summary>
     public List<string> Received { get; } = new();
+
+    /// <summary>Terminal types the clients named in answer to TTYPE SEND, in order.</summary>
+    public List<string> TerminalTypes { get; } = new();
 
     public StandInMudServer(int port = 0, bool tls = false)
     {
@@ -73,7 +78,7 @@ public sealed class StandInMudServer : IDisposable
 
         public async Task RunAsync(CancellationToken ct)
         {
-            await SendAsync([IAC, WILL, GMCP]);
+            await SendAsync([IAC, WILL, GMCP, IAC, DO, TTYPE]);
             await TextAsync("\x1b[1;36mWelcome to the stand-in MUD.\x1b[0m\r\n");
             await PromptAsync("What is your name? ");
             string? name = await ReadLineAsync(ct);
@@ -122,8 +127,11 @@ public sealed class StandInMudServer : IDisposable
         private async Task GmcpAsync(string package, string json)
         {
             if (!_gmcp) return;
-            var payload = Encoding.UTF8.GetBytes($"{package} {json}");
-            await SendAsync([IAC, SB, GMCP, .. payload, IAC, SE]);
+            byte[] packet = [IAC, SB, GMCP, .. Encoding.UTF8.GetBytes($"{package} {json}"), IAC, SE];
+            int half = packet.Length / 2;
+            await SendAsync(packet[..half]);
+            await Task.Delay(30);
+            await SendAsync(packet[half..]);
         }
 
         private Task TextAsync(string text) => SendAsync(Encoding.UTF8.GetBytes(text));
@@ -155,11 +163,15 @@ public sealed class StandInMudServer : IDisposable
                     {
                         byte opt = await NextAsync(ct);
                         if (opt == GMCP) _gmcp = cmd == DO;
+                        if (opt == TTYPE && cmd == WILL) await SendAsync([IAC, SB, TTYPE, 1, IAC, SE]);
                     }
                     else if (cmd == SB)
                     {
+                        var block = new List<byte>();
                         byte prev = 0, cur;
-                        while (!((cur = await NextAsync(ct)) == SE && prev == IAC)) prev = cur;
+                        while (!((cur = await NextAsync(ct)) == SE && prev == IAC)) block.Add(prev = cur);
+                        if (block is [TTYPE, 0, .. var name, IAC])
+                            lock (server.TerminalTypes) server.TerminalTypes.Add(Encoding.ASCII.GetString(name.ToArray()));
                     }
                     continue;
                 }

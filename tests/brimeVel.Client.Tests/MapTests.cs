@@ -39,7 +39,7 @@ public class MapTests
         var path = TempFile(".json");
         var (first, _, _) = Wired();
         first.I.Execute("#map create {tower};#map dig {u} {Attic};#map goto {2};#map landmark {home};#map goto {1}");
-        first.I.Execute($"#map write {{{path}}}");
+        first.I.Execute($"#map terrain {{stone}} {{grey}};#map write {{{path}}}");
 
         var (h, adapter, _) = Wired();
         h.I.Execute($"#map read {{{path}}};#map goto {{home}}");
@@ -48,6 +48,29 @@ public class MapTests
         Assert.Equal(1, adapter.Map.CurrentRoom.Z);
         Assert.Equal(0, adapter.Map.DisplayZ);
         Assert.Equal("2", adapter.Map.DisplayCenterRoomId);
+        Assert.Equal("grey", adapter.Map.Terrains["stone"]);
+
+        // A new map keeps none of the old one's landmarks and terrains.
+        h.I.Execute("#map create {Fresh};#map dig {n} {A};#map dig {s} {B};#map goto {home}");
+        Assert.Empty(adapter.Map.Landmarks);
+        Assert.Empty(adapter.Map.Terrains);
+        Assert.Equal("1", adapter.Map.CurrentRoomId);
+    }
+
+    [Fact]
+    public void DoorsFlagsAndMapAtRedrawWithTheCurrentRoom()
+    {
+        var (h, adapter, _) = Wired();
+        h.I.Execute("#map create {keep};#map dig {e} {Yard}");
+        var drawnAt = new List<string?>();
+        adapter.OnMapUpdated += () => drawnAt.Add(adapter.Map.CurrentRoomId);
+
+        h.I.Execute("#map exit {e} {door} {closed}");
+        h.I.Execute("#map at {2} {#map flag {water}}");
+
+        Assert.Equal(Mapper.DoorState.Closed, adapter.Map.Rooms["1"].Exits["e"].Door);
+        Assert.Contains("water", adapter.Map.Rooms["2"].Flags);
+        Assert.Equal(["1", "2", "1"], drawnAt);
     }
 
     [Fact]

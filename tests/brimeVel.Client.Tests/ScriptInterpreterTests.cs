@@ -43,20 +43,32 @@ public class ScriptInterpreterTests
     public void ActionsGagsSubstitutesAndHighlightsChangeLines()
     {
         var h = new Harness();
-        h.I.Execute("#action {%1 tells you '%2'} {#send {reply %1 got %2}};#gag {spam}");
+        h.I.Execute("#action {%1 tells you '%2'} {#send {reply %1 got %2}};#gag {*spam}");
         h.I.Execute("#substitute {ugly} {pretty};#highlight {gold} {yellow}");
+        h.I.Execute("#action {The %1 * you} {#send star %1};#action {^You are hungry} {eat}");
 
         h.I.ProcessOutput("Bob tells you 'hello there'");
         h.I.ProcessOutput("spam spam spam");
         h.I.ProcessOutput("an ugly sight");
         h.I.ProcessOutput("a pile of gold");
+        h.I.ProcessOutput("The orc hits you");
+        h.I.ProcessOutput("Now you are hungry");
+        h.I.ProcessOutput("You are hungry");
 
-        Assert.Equal(["reply Bob got hello there"], h.TakeSent());
+        Assert.Equal(["reply Bob got hello there", "star orc", "eat"], h.TakeSent());
         var shown = h.TakeShown();
-        Assert.Equal(3, shown.Length);
+        Assert.Equal(6, shown.Length);
         Assert.Equal("an pretty sight", shown[1]);
         Assert.Contains("\x1b[", shown[2]);
         Assert.DoesNotContain(shown, s => s.Contains("spam"));
+
+        // The trigger editor re-adds a trigger with the pattern it compiled to.
+        h.I.Execute("#action {%1 waves at you.} {#send wave %1}");
+        var waves = h.I.Triggers.GetAll().Single(t => t.PatternSource == "%1 waves at you.");
+        h.I.Triggers.Remove(waves.Id);
+        h.I.Triggers.Add(waves.PatternSource, waves.Pattern, waves.Action, waves.IsGag, 5.0, waves.Class, waves.SourceFile, waves.Engine);
+        h.I.ProcessOutput("Ann waves at you.");
+        Assert.Equal(["wave Ann"], h.TakeSent());
     }
 
     [Fact]
@@ -83,8 +95,14 @@ public class ScriptInterpreterTests
         h.I.Execute("#var {c} {0};#while {$c < 2} {#math {c} {$c + 1};#send w$c}");
         h.I.Execute("#switch {pear} {#case {apple} {#send A};#case {p%*} {#send P};#default {#send D}}");
         h.I.Execute("#function {add} {#math {result} {%1 + %2};#return $result};#send {sum @add{2;3}}");
+        h.I.Execute("#loop {1} {3} {i} {#if {$i == 2} {#continue};#send c$i}");
 
-        Assert.Equal(["big", "ne", "l1", "l2", "l3", "apple", "pear", "w1", "w2", "P", "sum 5"], h.TakeSent());
+        Assert.Equal(["big", "ne", "l1", "l2", "l3", "apple", "pear", "w1", "w2", "P", "sum 5", "c1", "c3"], h.TakeSent());
+
+        // A #return outside a function halts its own block only.
+        h.I.ProcessInput("#return;say halted");
+        h.I.ProcessInput("say one;say two");
+        Assert.Equal(["say one", "say two"], h.TakeSent());
     }
 
     [Fact]
@@ -110,11 +128,13 @@ public class ScriptInterpreterTests
     {
         var h = new Harness();
         h.I.Execute("#event {RECEIVED INPUT} {#showme {in:%0}};#event {VARIABLE UPDATED hp} {#showme {hp:%1 was %2}}");
+        h.I.Execute("#event {gmcp.Core.Ping} {#showme pinged}");
 
         h.I.ProcessInput("look");
         h.I.Execute("#var {hp} {10};#var {hp} {9}");
+        h.I.HandleGmcpPacket("Core.Ping", "");
 
-        Assert.Equal(["in:look", "hp:10 was ", "hp:9 was 10"], h.TakeShown());
+        Assert.Equal(["in:look", "hp:10 was ", "hp:9 was 10", "pinged"], h.TakeShown());
         Assert.Equal(["look"], h.TakeSent());
     }
 
@@ -178,6 +198,12 @@ public class ScriptInterpreterTests
         h.I.Execute("#log {off}");
 
         Assert.Contains("A green line", File.ReadAllLines(path));
+
+        // A profile with logging and timestamps on starts the log when it connects.
+        h.I.StartLog(path, timestamp: true);
+        h.I.ProcessOutput("A received line");
+        h.I.Execute("#log {off}");
+        Assert.Matches(@"^\[\d\d:\d\d:\d\d\] A received line$", File.ReadAllLines(path)[^1]);
     }
 
     [Fact]
@@ -238,16 +264,20 @@ public class ScriptInterpreterTests
     }
 
     [Fact]
-    public void ProfileDataIsSavedAndAppliedBack()
+    public async Task ProfileDataIsSavedAndAppliedBack()
     {
         var id = Guid.NewGuid();
         var h = new Harness();
         h.I.Execute("#alias {k} {kill %1};#action {%1 arrives.} {#send greet %1};#var {home} {Town}");
         h.I.Execute("#macro {f2} {#send flee};#event {RECEIVED INPUT} {#showme typed}");
         h.I.Triggers.Add("^You (\\w+) the rat", "#send got %1", engine: "TinTin");
+        h.I.Execute("#ticker {tk} {#var {ticked} {yes}} {0.3}");
         ProfileDataService.Save(id, h.I);
+        h.I.Execute("#unticker {tk}");
 
+        // Applied twice, as a reconnect in the same tab does.
         var again = new Harness();
+        ProfileDataService.Apply(ProfileDataService.Load(id), again.I);
         ProfileDataService.Apply(ProfileDataService.Load(id), again.I);
         again.I.ProcessInput("k orc");
         again.I.ProcessOutput("Bob arrives.");
@@ -256,7 +286,15 @@ public class ScriptInterpreterTests
 
         Assert.Equal(["kill orc", "greet Bob", "got hit", "flee"], again.TakeSent());
         Assert.Equal("Town", again.I.Variables.Get("home"));
-        Assert.Contains("typed", again.TakeShown());
+        Assert.Single(again.TakeShown(), "typed");
+        Assert.Equal(2, again.I.Triggers.GetAll().Count);
+        Assert.Single(again.I.GetEvents());
+
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (DateTime.UtcNow < until && again.I.Variables.Get("ticked") is null) await Task.Delay(20);
+        Assert.Equal("yes", again.I.Variables.Get("ticked"));
+        Assert.Equal(0.3, again.I.GetTickers().Single().Seconds);
+        again.I.Execute("#unticker {tk}");
     }
 
     [Fact]
@@ -264,11 +302,12 @@ public class ScriptInterpreterTests
     {
         var h = new Harness();
         h.I.Execute("#event {UNKNOWN COMMAND} {#showme {caught %0}}");
-        h.I.Execute("#alias;#math {x};#frobnicate {a} {b}");
+        h.I.Execute("#alias {k} {kill};#var {hp} {5};#alias;#variable;#math {x};#frobnicate {a} {b}");
         h.I.Execute("#showme {unclosed; still \\; here");
 
         var shown = h.TakeShown();
-        Assert.Contains("[Script] #alias requires {name} {body}", shown);
+        Assert.Contains("  #alias {k} {kill}", shown);
+        Assert.Contains("  #variable {hp} {5}", shown);
         Assert.Contains("[Script] #math requires {varname} {expression}", shown);
         Assert.Contains("caught #frobnicate {a} {b}", shown);
         Assert.Equal("unclosed; still ; here", shown[^1]);

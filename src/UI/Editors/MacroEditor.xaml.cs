@@ -103,7 +103,7 @@ public partial class MacroEditor : ThemedWindow
 
         // Modifiers are read from the keyboard device at the moment of the key press, so Ctrl+F1
         // yields one name including its prefix.
-        var macroKeyName = MacroKeys.ToMacroName(e.Key, e.KeyboardDevice.Modifiers);
+        var macroKeyName = MacroKeys.ToMacroName(e.Key == Key.System ? e.SystemKey : e.Key, e.KeyboardDevice.Modifiers);
         if (macroKeyName is null)
             return;
 

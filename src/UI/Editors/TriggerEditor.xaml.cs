@@ -166,9 +166,14 @@ public partial class TriggerEditor : ThemedWindow
             _interpreter.Triggers.Remove(existingTrig.Id);
 
         // Saves from this form always use priority 5.0; the existing trigger's priority is not
-        // carried over.
-        _interpreter.Triggers.Add(pattern, action, isGag, 5.0, sourceFile: existingTrig?.SourceFile,
-            engine: SelectedEngine);
+        // carried over. Its class is, and so is its compiled pattern while the text is unchanged
+        // (a TinTin pattern compiled as a raw regex would no longer match).
+        if (existingTrig != null && existingTrig.PatternSource == pattern)
+            _interpreter.Triggers.Add(pattern, existingTrig.Pattern, action, isGag, 5.0, existingTrig.Class,
+                existingTrig.SourceFile, SelectedEngine);
+        else
+            _interpreter.Triggers.Add(pattern, action, isGag, 5.0, existingTrig?.Class, existingTrig?.SourceFile,
+                SelectedEngine);
 
         // Auto-save the brimeVel triggers.
         if (_profile != null) ProfileDataService.Save(_profile.Id, _interpreter);
@@ -200,7 +205,7 @@ public partial class TriggerEditor : ThemedWindow
         // is given here.
         if (_selectedItem?.Tag is not TriggerDefinition t) return;
 
-        _interpreter.Triggers.Add(t.PatternSource, t.Action, t.IsGag, t.Priority, t.Class, engine: t.Engine);
+        _interpreter.Triggers.Add(t.PatternSource, t.Pattern, t.Action, t.IsGag, t.Priority, t.Class, engine: t.Engine);
         if (_profile != null) ProfileDataService.Save(_profile.Id, _interpreter);
 
         Refresh(SearchBox.Text);

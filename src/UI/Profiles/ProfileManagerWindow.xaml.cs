@@ -40,6 +40,8 @@ namespace brimeVel.Client.UI.Profiles
 
         private void ProfileList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            // The form's edits belong to the profile selected until now.
+            if (_current is not null) CommitForm(_current);
             _current = ProfileList.SelectedItem as ConnectionProfile;
             bool hasSelection = _current is not null;
             EditForm.IsEnabled = hasSelection;

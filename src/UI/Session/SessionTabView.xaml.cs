@@ -17,7 +17,6 @@ public partial class SessionTabView : UserControl
     private readonly List<string> _history = new();
     private int _historyIndex;
     private int _historySize;
-    private bool _repeatEnter;
     private readonly Dictionary<string, OutputView> _panes = new(StringComparer.OrdinalIgnoreCase);
 
     public SessionManager Session { get; }
@@ -60,7 +59,6 @@ public partial class SessionTabView : UserControl
         Session.ApplySettings(settings);
         OutputPane.SetFont(settings.OutputFont, settings.OutputFontSize);
         _historySize = settings.HistorySize;
-        _repeatEnter = settings.RepeatEnterCommand;
         if (_history.Count > _historySize) _history.RemoveRange(0, _history.Count - _historySize);
         _historyIndex = _history.Count;
     }
@@ -86,7 +84,7 @@ public partial class SessionTabView : UserControl
     private void Input_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Macros win over the input box's own use of a key (arrows, ctrl+letters).
-        if (MacroKeys.ToMacroName(e.Key, Keyboard.Modifiers) is { } macro && Session.Interpreter.FireMacro(macro))
+        if (MacroKeys.ToMacroName(e.Key == Key.System ? e.SystemKey : e.Key, Keyboard.Modifiers) is { } macro && Session.Interpreter.FireMacro(macro))
         {
             e.Handled = true;
             return;
@@ -113,8 +111,9 @@ public partial class SessionTabView : UserControl
     private void SendTyped()
     {
         string text = InputBox.Text;
-        // Enter on an empty line repeats the last command when RepeatEnterCommand is on.
-        if (text.Length == 0 && _repeatEnter && _history.Count > 0) text = _history[^1];
+        // Enter on an empty line repeats the last command when the interpreter's repeat_enter is on
+        // (set from RepeatEnterCommand, or by #config repeat_enter).
+        if (text.Length == 0 && Session.Interpreter.RepeatEnterEnabled && _history.Count > 0) text = _history[^1];
         InputBox.Clear();
 
         if (text.Length > 0 && (_history.Count == 0 || _history[^1] != text))

@@ -26,6 +26,7 @@ namespace brimeVel.Client.UI.Toolbars
         /// </summary>
         private Action? _onConnectedHandler;
         private Action? _onDisconnectedHandler;
+        private Action? _onButtonsChangedHandler;
         /// <summary>
         /// DatabaseManager.ActiveChanged is static, so this flag keeps repeated Initialize calls
         /// from stacking more handlers on it.
@@ -68,6 +69,8 @@ namespace brimeVel.Client.UI.Toolbars
                     _session.OnConnected -= _onConnectedHandler;
                 if (_onDisconnectedHandler != null)
                     _session.OnDisconnected -= _onDisconnectedHandler;
+                if (_onButtonsChangedHandler != null)
+                    _session.Interpreter.ButtonsChanged -= _onButtonsChangedHandler;
             }
             _session = session;
 
@@ -77,6 +80,10 @@ namespace brimeVel.Client.UI.Toolbars
             _onDisconnectedHandler = () => Dispatcher.InvokeAsync(UpdateButtons);
             _session.OnConnected    += _onConnectedHandler;
             _session.OnDisconnected += _onDisconnectedHandler;
+            // The session's #button buttons follow additions and removals.
+            _onButtonsChangedHandler = () => Dispatcher.InvokeAsync(UpdateScriptButtons);
+            _session.Interpreter.ButtonsChanged += _onButtonsChangedHandler;
+            UpdateScriptButtons();
 
             if (!_dbActiveChangedHooked)
             {
@@ -201,8 +208,9 @@ namespace brimeVel.Client.UI.Toolbars
 
         private void ConnectWithSelectedProfile()
         {
-            // Nothing happens when there is no session or no selection.
-            if (_session == null) return;
+            // Nothing happens when there is no session, no selection, or the tab is connected
+            // (as the disabled Connect button means).
+            if (_session == null || _session.IsConnected) return;
             if (ProfileCombo.SelectedItem is not ConnectionProfile profile) return;
 
             // If a tab for this profile is already open, surface it instead of
@@ -388,6 +396,7 @@ namespace brimeVel.Client.UI.Toolbars
                 var win = new brimeVel.Client.UI.Database.DatabaseWindow(db);
                 win.Owner = System.Windows.Application.Current.MainWindow;
                 win.Show();
+                LoadDatabaseFile(save.FileName);
             }
             catch (Exception ex)
             {
@@ -411,6 +420,7 @@ namespace brimeVel.Client.UI.Toolbars
                 var win = new brimeVel.Client.UI.Database.DatabaseWindow(db);
                 win.Owner = System.Windows.Application.Current.MainWindow;
                 win.Show();
+                LoadDatabaseFile(open.FileName);
             }
             catch (Exception ex)
             {
@@ -440,6 +450,20 @@ namespace brimeVel.Client.UI.Toolbars
             DisconnectButton.IsEnabled = _session.IsConnected;
             // Enabled when a database is loaded or can be loaded from the selected profile.
             CharacterButton.IsEnabled  = DatabaseManager.Current != null || ActiveProfileHasDb();
+        }
+
+        /// <summary>Shows the session's #button buttons; a click runs the button's commands.</summary>
+        private void UpdateScriptButtons()
+        {
+            ScriptButtons.Items.Clear();
+            if (_session == null) return;
+            var interpreter = _session.Interpreter;
+            foreach (var (name, command) in interpreter.GetButtons())
+            {
+                var button = new Button { Content = name, ToolTip = command };
+                button.Click += (_, _) => interpreter.Execute(command);
+                ScriptButtons.Items.Add(button);
+            }
         }
 
         /// <summary>True when the currently selected profile has a linked .muddb file.</summary>
