@@ -78,7 +78,8 @@ public sealed class StandInMudServer : IDisposable
 
         public async Task RunAsync(CancellationToken ct)
         {
-            await SendAsync([IAC, WILL, GMCP, IAC, DO, TTYPE]);
+            // TTYPE SEND goes with DO TTYPE, so the client answers before it sees the first prompt.
+            await SendAsync([IAC, WILL, GMCP, IAC, DO, TTYPE, IAC, SB, TTYPE, 1, IAC, SE]);
             await TextAsync("\x1b[1;36mWelcome to the stand-in MUD.\x1b[0m\r\n");
             await PromptAsync("What is your name? ");
             string? name = await ReadLineAsync(ct);
@@ -163,7 +164,6 @@ public sealed class StandInMudServer : IDisposable
                     {
                         byte opt = await NextAsync(ct);
                         if (opt == GMCP) _gmcp = cmd == DO;
-                        if (opt == TTYPE && cmd == WILL) await SendAsync([IAC, SB, TTYPE, 1, IAC, SE]);
                     }
                     else if (cmd == SB)
                     {
