@@ -72,7 +72,8 @@ public sealed class SessionManager : IAsyncDisposable
     // recorded server line.  Kept as a small circular buffer so interleaved
     // icon-status lines (e.g. "*poisoned* [ Af*A-**]" in BatMUD's GMCP mode)
     // do not reset the check and allow a subsequent duplicate to slip through.
-    // Sending input clears it, so the reply to a repeated command is shown.
+    // Each command handed to the connection (SendToMud) clears it, so the reply
+    // to a repeated command is shown, whether typed, a macro, a button or a script.
     private readonly string[] _dedupBuf = new string[5];
     private int _dedupHead = 0;
 
@@ -145,7 +146,10 @@ public sealed class SessionManager : IAsyncDisposable
         // Interpreter wants to send to the server → forward
         // (fire-and-forget; the handler returns void, not Task)
         Interpreter.SendToMud += async text =>
+        {
+            Array.Clear(_dedupBuf, 0, _dedupBuf.Length);
             await Connection.SendAsync(text);
+        };
 
         // ── Parser output → colour-assigned display ──────────────────────────
         _parser.OnLineParsed += _router.HandleParsedLine;
@@ -481,7 +485,6 @@ public sealed class SessionManager : IAsyncDisposable
 
     public void SendInput(string text)
     {
-        Array.Clear(_dedupBuf, 0, _dedupBuf.Length);
         Interpreter.ProcessInput(text);
         Interpreter.FlushPaneBuffers();
     }
