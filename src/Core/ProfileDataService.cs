@@ -44,7 +44,7 @@ public static class ProfileDataService
     public static ProfileData Load(Guid id)
     {
         // Any read or parse failure yields empty data rather than an error, so a corrupt file
-        // looks like a new profile.
+        // looks like a new profile; the file is first copied to .bak, so a later Save cannot lose it.
         try
         {
             var path = GetPath(id);
@@ -53,7 +53,11 @@ public static class ProfileDataService
             // data.
             return JsonSerializer.Deserialize<ProfileData>(File.ReadAllText(path), _opts) ?? new ProfileData();
         }
-        catch { return new ProfileData(); }
+        catch
+        {
+            try { File.Copy(GetPath(id), GetPath(id) + ".bak", overwrite: true); } catch { }
+            return new ProfileData();
+        }
     }
 
     // Save all runtime (user-created) definitions — skips file-sourced ones.

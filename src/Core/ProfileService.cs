@@ -14,8 +14,8 @@ public static class ProfileService
     };
 
     /// <summary>
-    /// A missing, unreadable or malformed file all give an empty list, so the caller cannot tell
-    /// them apart.
+    /// A missing, unreadable or malformed file all give an empty list. An unreadable or malformed
+    /// one is first copied to profiles.json.bak, so a later Save cannot lose the profiles it holds.
     /// </summary>
     public static List<ConnectionProfile> Load()
     {
@@ -30,6 +30,7 @@ public static class ProfileService
         }
         catch
         {
+            try { File.Copy(FilePath, FilePath + ".bak", overwrite: true); } catch { }
             return new List<ConnectionProfile>();
         }
     }

@@ -26,6 +26,9 @@ public class ProfileAndSettingsTests
 
         File.WriteAllText(AppPaths.ProfilesFile, "{ not json");
         Assert.Empty(ProfileService.Load());
+        // The unreadable file is kept aside, so saving the empty list loses nothing.
+        ProfileService.Save([]);
+        Assert.Equal("{ not json", File.ReadAllText(AppPaths.ProfilesFile + ".bak"));
         File.Delete(AppPaths.ProfilesFile);
         Assert.Empty(ProfileService.Load());
     }

@@ -295,6 +295,12 @@ public class ScriptInterpreterTests
         Assert.Equal("yes", again.I.Variables.Get("ticked"));
         Assert.Equal(0.3, again.I.GetTickers().Single().Seconds);
         again.I.Execute("#unticker {tk}");
+
+        // A damaged file loads as empty data and is kept aside before a save replaces it.
+        File.WriteAllText(ProfileDataService.GetPath(id), "{\"Aliases\": [");
+        Assert.Empty(ProfileDataService.Load(id).Aliases);
+        ProfileDataService.Save(id, new Harness().I);
+        Assert.Equal("{\"Aliases\": [", File.ReadAllText(ProfileDataService.GetPath(id) + ".bak"));
     }
 
     [Fact]
