@@ -49,15 +49,16 @@ public sealed partial class ScriptInterpreter
         // the switch, where it needs an active map.
         if (sub == "info" && cmd.Args.Count > 1) { ExecMapInfo(cmd); return; }
         if (sub == "destroy")              { ExecMapDestroy();      return; }
-        if (sub == "landmark")             { ExecMapLandmark(cmd);  return; }
-        if (sub == "unlandmark")           { ExecMapUnlandmark(cmd); return; }
-        if (sub == "terrain")              { ExecMapTerrain(cmd);   return; }
-        if (sub == "unterrain")            { ExecMapUnterrain(cmd); return; }
 
         // Every subcommand from here on assumes ActiveMap is non-null. The ones dispatched above
         // either handle a missing map themselves or create one.
         if (ActiveMap is null)
         { Echo("[Map] No active map. Use #map create to start one."); return; }
+
+        if (sub == "landmark")             { ExecMapLandmark(cmd);  return; }
+        if (sub == "unlandmark")           { ExecMapUnlandmark(cmd); return; }
+        if (sub == "terrain")              { ExecMapTerrain(cmd);   return; }
+        if (sub == "unterrain")            { ExecMapUnterrain(cmd); return; }
 
         switch (sub)
         {

@@ -128,8 +128,9 @@ public sealed partial class ScriptInterpreter
         if (string.IsNullOrWhiteSpace(pattern)) return true;
         // Script placeholders ($vars, @aliases) cause pattern/regex problems
         // because characters like [ ] \ inside variable values break regex
-        // construction. Treat any pattern with such placeholders as a match.
-        if (pattern.Contains('$') || pattern.Contains('@'))
+        // construction. Treat any unbraced pattern with such placeholders as a match; in a braced
+        // regex a '$' is the end anchor.
+        if ((pattern.Contains('$') || pattern.Contains('@')) && !(pattern.EndsWith('}') && (pattern.StartsWith('{') || pattern.StartsWith("%i{", StringComparison.OrdinalIgnoreCase))))
             return true;
         // Unbraced patterns never read this flag; they always use the case-insensitive substring
         // match at the end.

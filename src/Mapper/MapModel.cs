@@ -187,6 +187,10 @@ public class MapModel
             var json = JsonSerializer.Deserialize<MapModel>(File.ReadAllText(path, Encoding.UTF8), _jsonOpts)
                        ?? new MapModel();
             json.Filename = path;
+            // The serializer fills new dictionaries that compare case-sensitively; landmarks and
+            // terrains are looked up ignoring case.
+            json.Landmarks = new(json.Landmarks, StringComparer.OrdinalIgnoreCase);
+            json.Terrains  = new(json.Terrains, StringComparer.OrdinalIgnoreCase);
             // Loaded JSON does not carry the id counter, so it is rebuilt from the room keys.
             json.RebuildNextId();
             return json;

@@ -31,6 +31,10 @@ public class MapTests
 
         h.I.Execute("#map find {Gate};#path run");
         Assert.Equal(["n", "open gate"], h.TakeSent());
+
+        // In a braced pattern '$' anchors the end of the name.
+        h.I.Execute("#map list {roomname} {{Gate$}} {variable} {found}");
+        Assert.Equal(("1", "3"), (h.I.Variables.Get("found[0]"), h.I.Variables.Get("found[1]")));
     }
 
     [Fact]
@@ -49,6 +53,11 @@ public class MapTests
         Assert.Equal(0, adapter.Map.DisplayZ);
         Assert.Equal("2", adapter.Map.DisplayCenterRoomId);
         Assert.Equal("grey", adapter.Map.Terrains["stone"]);
+
+        // Read with no map open, the landmark is still found in any letter case.
+        var bare = new Harness();
+        bare.I.Execute($"#map read {{{path}}};#map goto {{HOME}}");
+        Assert.Equal("Attic", bare.I.ActiveMap!.CurrentRoom!.Name);
 
         // A new map keeps none of the old one's landmarks and terrains.
         h.I.Execute("#map create {Fresh};#map dig {n} {A};#map dig {s} {B};#map goto {home}");
@@ -125,5 +134,9 @@ public class MapTests
         Assert.Contains(shown, s => s.StartsWith("[Map] No path found to room 99"));
         Assert.Equal("", h.I.Variables.Get("route"));
         Assert.Equal("1", adapter.Map.CurrentRoomId);
+
+        var none = new Harness();
+        none.I.Execute("#map landmark {gate};#map unlandmark {gate};#map terrain {mud} {brown};#map unterrain {mud}");
+        Assert.Equal(4, none.TakeShown().Count(s => s.StartsWith("[Map] No active map.")));
     }
 }
