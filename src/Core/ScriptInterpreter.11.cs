@@ -94,7 +94,7 @@ public sealed partial class ScriptInterpreter
                 current = string.Concat(current[..idx], replace,
                                         current[(idx + search.Length)..]);
         }
-        else
+        else if (search.Length > 0)
         {
             current = current.Replace(search, replace, StringComparison.OrdinalIgnoreCase);
         }

@@ -413,11 +413,11 @@ public sealed partial class ScriptInterpreter
                         return m.Value;
                 double result = fn switch
                 {
-                    "rand"  when args.Length == 1 => _rng.Next(1, (int)nums[0] + 1),
-                    "rand"  when args.Length == 2 => _rng.Next((int)nums[0], (int)nums[1] + 1),
+                    "rand"  when args.Length == 1 && nums[0] >= 1 => _rng.Next(1, (int)nums[0] + 1),
+                    "rand"  when args.Length == 2 && nums[1] >= nums[0] => _rng.Next((int)nums[0], (int)nums[1] + 1),
                     "abs"   => Math.Abs(nums[0]),
                     "sqrt"  => Math.Sqrt(nums[0]),
-                    "pow"   => Math.Pow(nums[0], nums[1]),
+                    "pow"   when args.Length == 2 => Math.Pow(nums[0], nums[1]),
                     "floor" => Math.Floor(nums[0]),
                     "ceil"  => Math.Ceiling(nums[0]),
                     "round" => Math.Round(nums[0]),
@@ -425,13 +425,13 @@ public sealed partial class ScriptInterpreter
                     "cos"   => Math.Cos(nums[0]),
                     "tan"   => Math.Tan(nums[0]),
                     "log"   => Math.Log(nums[0]),
-                    "min"   => Math.Min(nums[0], nums[1]),
-                    "max"   => Math.Max(nums[0], nums[1]),
-                    "mod"   => nums[0] % nums[1],
+                    "min"   when args.Length == 2 => Math.Min(nums[0], nums[1]),
+                    "max"   when args.Length == 2 => Math.Max(nums[0], nums[1]),
+                    "mod"   when args.Length == 2 => nums[0] % nums[1],
                     _       => double.NaN
                 };
-                // A NaN result, whether from an unknown function or an invalid input such as
-                // sqrt(-1), leaves the call text in place.
+                // A NaN result, whether from an unknown function, a wrong argument count, an empty
+                // rand range or an invalid input such as sqrt(-1), leaves the call text in place.
                 return double.IsNaN(result) ? m.Value : result.ToString(System.Globalization.CultureInfo.InvariantCulture);
             });
             // Stops early once a pass changes nothing.

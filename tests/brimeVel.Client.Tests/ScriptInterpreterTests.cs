@@ -168,6 +168,10 @@ public class ScriptInterpreterTests
         Assert.Equal("Bob/hard", h.I.Variables.Get("r"));
         Assert.Equal("3", h.I.Variables.Get("n"));
         Assert.Equal("c", h.I.Variables.Get("l[3]"));
+
+        // A start past the end or a negative length takes or removes nothing.
+        h.I.Execute("#string {s} {get} {g} {9} {2};#string {s} {get} {n} {2} {-1};#string {s} {delete} {d} {9} {2}");
+        Assert.Equal(("", "", "Hello"), (h.I.Variables.Get("g"), h.I.Variables.Get("n"), h.I.Variables.Get("d")));
     }
 
     [Fact]
