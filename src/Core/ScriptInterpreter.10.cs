@@ -521,8 +521,8 @@ public sealed partial class ScriptInterpreter
 
             // Base conversions use the width as the radix, so they are not padded.
             var isBase = spec is 'b' or 'z' or 'B' or 'Z';
-            // Timestamps (T/U) consume no argument.
-            var noArg = spec is 'T' or 'U';
+            // Timestamps (T/U) and the %% escape consume no argument.
+            var noArg = spec is 'T' or 'U' or '%';
 
             // Arguments are used left to right. Once they run out, each remaining specifier gets
             // an empty string.
@@ -745,15 +745,15 @@ public sealed partial class ScriptInterpreter
         {
             // Thresholds are checked from largest to smallest, so 12600 gives "12.6k" and 999
             // stays "999".
-            return $"{v / 1_000_000_000.0:0.##}b";
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{v / 1_000_000_000.0:0.##}b");
         }
         if (abs >= 1_000_000.0)
         {
-            return $"{v / 1_000_000.0:0.##}m";
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{v / 1_000_000.0:0.##}m");
         }
         if (abs >= 1_000.0)
         {
-            return $"{v / 1_000.0:0.##}k";
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{v / 1_000.0:0.##}k");
         }
 
         return v.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -806,9 +806,22 @@ public sealed partial class ScriptInterpreter
         }
 
         // Any parse failure returns 0, unlike ConvertToBase, which returns its input unchanged.
+        // Convert.ToInt64 takes only radix 2, 8, 10 and 16, so the digits are read here, with the
+        // same digit set ConvertToBase writes.
         try
         {
-            return Convert.ToInt64(arg.Trim(), radix);
+            var text = arg.Trim().ToLowerInvariant();
+            var neg = text.StartsWith('-');
+            if (neg) text = text[1..];
+            if (text.Length == 0) return 0;
+            long v = 0;
+            foreach (var ch in text)
+            {
+                var d = "0123456789abcdefghijklmnopqrstuvwxyz".IndexOf(ch);
+                if (d < 0 || d >= radix) return 0;
+                v = checked((v * radix) + d);
+            }
+            return neg ? -v : v;
         }
         catch
         {

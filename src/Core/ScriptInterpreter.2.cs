@@ -376,9 +376,10 @@ public sealed partial class ScriptInterpreter
     {
         if (string.IsNullOrEmpty(expr)) return null;
         // NumberStyles.Any with the invariant culture accepts a leading sign, thousands separators
-        // and currency symbols, so "1,000" is read as 1000. Text it rejects falls through to the
+        // and currency symbols, so "1,000" is read as 1000. Parentheses are not taken as a minus
+        // sign: "(5)" goes to the evaluator and is 5. Text it rejects falls through to the
         // expression evaluator.
-        if (double.TryParse(expr, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
+        if (double.TryParse(expr, NumberStyles.Any & ~NumberStyles.AllowParentheses, CultureInfo.InvariantCulture, out var d))
             return d;
         try
         {

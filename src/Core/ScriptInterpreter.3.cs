@@ -190,13 +190,14 @@ public sealed partial class ScriptInterpreter
             line = StripAnsi(line);
         }
 
-        // #line log {file} — write the (possibly stripped) line then close auto-log
-        if (_logNextLine)
+        // #line log [{file}] — write the (possibly stripped) line to the file, or to the session log
+        if (_logNextLine is { } logPath)
         {
-            _logNextLine = false;
-            // The log step writes the stripped line here. The line is written again at the end if
-            // it is displayed and a log writer is open.
-            _logWriter?.WriteLine(StripAnsi(line));
+            _logNextLine = null;
+            // Without a file the log step writes the stripped line to the session log. The line
+            // is written there again at the end if it is displayed and a log writer is open.
+            if (logPath.Length == 0) _logWriter?.WriteLine(StripAnsi(line));
+            else AppendLineLog(logPath, StripAnsi(line));
         }
 
         var stripped = StripAnsi(line);

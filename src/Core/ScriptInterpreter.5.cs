@@ -84,9 +84,8 @@ public sealed partial class ScriptInterpreter {
             page = 1;
             pattern = first;
         }
-        // Only the newest page*40 lines are searched. Matches are then paged 40 at a time, so page
-        // 3 reads 120 lines and shows matches 81-120.
-        int take = page * 40;
+        // The whole scrollback is searched. Matches are paged 40 at a time from the newest, so page
+        // 1 shows the newest 40 matches and page 3 matches 81-120 counted back from there.
         System.Text.RegularExpressions.Regex re;
         try {
             re = TtPatternToRegex(pattern);
@@ -94,11 +93,11 @@ public sealed partial class ScriptInterpreter {
             Warn(cmd, "invalid pattern: " + pattern);
             return;
         }
-        var lines = GetScrollback(take).ToList();
+        var lines = GetScrollback(int.MaxValue).ToList();
         // Colour codes are stripped before matching so they cannot split a word, but matching
         // lines are echoed with their colours intact.
         var matches = lines.Where(l => re.IsMatch(StripAnsi(l))).ToList();
-        var page_out = matches.Skip((page - 1) * 40).Take(40).ToList();
+        var page_out = matches.SkipLast((page - 1) * 40).TakeLast(40).ToList();
         if (page_out.Count == 0) { Echo("[Grep] No matches for: " + pattern); return; }
         foreach (var l in page_out) Echo(l);
     }
@@ -154,6 +153,16 @@ public sealed partial class ScriptInterpreter {
     }
 
 
+    /// <summary>Appends a line for #line log; a file that cannot be written is reported.</summary>
+    private void AppendLineLog(string path, string text) {
+        try {
+            Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+            File.AppendAllText(path, text + "\n", Encoding.UTF8);
+        } catch (Exception ex) {
+            Echo($"[Line] Error writing {path}: {ex.Message}");
+        }
+    }
+
     private void ExecLine(ScriptCommand cmd) {
         if (cmd.Args.Count < 1) {
             Warn(cmd, "requires {gag|strip|quiet|oneshot|multishot|log|substitute|capture|ignore|verbatim|benchmark|sub}");
@@ -197,12 +206,10 @@ public sealed partial class ScriptInterpreter {
                 if (cmd.Args.Count >= 3) {
                     string path = ResolvePath(SubstituteAll(cmd.Args[1]));
                     string text = SubstituteAll(cmd.Args[2]);
-                    try {
-                        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
-                        File.AppendAllText(path, text + "\n", Encoding.UTF8);
-                    } catch { /* ignore */ }
+                    AppendLineLog(path, text);
                 } else {
-                    _logNextLine = true;
+                    // The next line goes to the file given, or to the session log without one.
+                    _logNextLine = cmd.Args.Count > 1 ? ResolvePath(SubstituteAll(cmd.Args[1])) : "";
                 }
                 break;
             case "verbose":

@@ -712,7 +712,9 @@ public sealed partial class ScriptInterpreter
             {
                 Match m = ms[i];
                 int s = MapPlainToRaw(line, m.Index);
-                int e = MapPlainToRaw(line, m.Index + m.Length);
+                // The end is taken just after the last matched character, so a colour code that
+                // starts the next segment stays after the reset below.
+                int e = m.Length == 0 ? s : MapPlainToRaw(line, m.Index + m.Length - 1) + 1;
                 // Each match is closed with a reset code, so a highlight turns off any colour that
                 // was active before it for the rest of the line.
                 line = line[..s] + entry.Ansi + line[s..e] + "\x1b[0m" + line[e..];
@@ -739,9 +741,8 @@ public sealed partial class ScriptInterpreter
             p++; i++;
         }
         // After counting plainIdx visible characters, also skip any escape sequences that sit
-        // right at that point, so a start offset lands past preceding colour codes and an end
-        // offset lands after codes that close the match. Example: raw "\x1b[31mab", plainIdx 0
-        // maps to 5, not 0.
+        // right at that point, so an offset lands past preceding colour codes, on the visible
+        // character itself. Example: raw "\x1b[31mab", plainIdx 0 maps to 5, not 0.
         while (i < raw.Length && raw[i] == '\x1b')
         {
             Match m = AnsiEscRx.Match(raw, i);

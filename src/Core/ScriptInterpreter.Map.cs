@@ -368,9 +368,10 @@ public sealed partial class ScriptInterpreter
     private void ExecMath(ScriptCommand cmd)
     {
         if (cmd.Args.Count < 2) { Warn(cmd, "requires {varname} {expression}"); return; }
-        // Function calls are evaluated before dice, and both run after variable substitution, so
-        // the expression reaching TryMath holds only numbers and operators.
-        var expr = PreprocessDice(PreprocessMathFunctions(SubstituteAll(cmd.Args[1])));
+        // Dice are rolled before function calls, so a roll can be a function's argument, and both
+        // run after variable substitution, so the expression reaching TryMath holds only numbers
+        // and operators.
+        var expr = PreprocessMathFunctions(PreprocessDice(SubstituteAll(cmd.Args[1])));
         if (!Variables.TryMath(cmd.Args[0], expr, out _))
             Echo($"[Script] #math error in: {cmd.Args[1]}");
     }

@@ -19,7 +19,7 @@ public sealed partial class ScriptInterpreter
     private string?          _dynamicLineOverride;
     private int _gagLineCount;
     private bool _stripNextLine;
-    private bool _logNextLine;
+    private string? _logNextLine; // #line log: the file for the next line, "" for the session log
     private string? _substituteNextLine;
     private int _oneshotActive;
     private int _quietDepth;

@@ -201,10 +201,10 @@ namespace brimeVel.Client.Core
         {
             lock (_lock)
             {
-                _triggers.Add(def);
                 // Lower Priority values sort first, so they are evaluated first. A trigger added
-                // at 1 runs ahead of the default 5.
-                _triggers.Sort((a, b) => a.Priority.CompareTo(b.Priority));
+                // at 1 runs ahead of the default 5; among equal priorities the earlier added runs
+                // first.
+                _triggers.Insert(_triggers.FindLastIndex(t => t.Priority <= def.Priority) + 1, def);
             }
         }
     }

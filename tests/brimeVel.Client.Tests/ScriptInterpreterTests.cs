@@ -62,6 +62,13 @@ public class ScriptInterpreterTests
         Assert.Contains("\x1b[", shown[2]);
         Assert.DoesNotContain(shown, s => s.Contains("spam"));
 
+        // Of triggers with one priority, the first added fires.
+        var bells = new Harness();
+        bells.I.Triggers.Add("gong", "#send gong");
+        for (int i = 1; i < 20; i++) bells.I.Triggers.Add("bell", $"#send bell{i}");
+        bells.I.ProcessOutput("a bell rings");
+        Assert.Equal(["bell1"], bells.TakeSent());
+
         // The trigger editor re-adds a trigger with the pattern it compiled to.
         h.I.Execute("#action {%1 waves at you.} {#send wave %1}");
         var waves = h.I.Triggers.GetAll().Single(t => t.PatternSource == "%1 waves at you.");
@@ -96,8 +103,9 @@ public class ScriptInterpreterTests
         h.I.Execute("#switch {pear} {#case {apple} {#send A};#case {p%*} {#send P};#default {#send D}}");
         h.I.Execute("#function {add} {#math {result} {%1 + %2};#return $result};#send {sum @add{2;3}}");
         h.I.Execute("#loop {1} {3} {i} {#if {$i == 2} {#continue};#send c$i}");
+        h.I.Execute("#if {($n) > 2} {#send paren}");
 
-        Assert.Equal(["big", "ne", "l1", "l2", "l3", "apple", "pear", "w1", "w2", "P", "sum 5", "c1", "c3"], h.TakeSent());
+        Assert.Equal(["big", "ne", "l1", "l2", "l3", "apple", "pear", "w1", "w2", "P", "sum 5", "c1", "c3", "paren"], h.TakeSent());
 
         // A #return outside a function halts its own block only.
         h.I.ProcessInput("#return;say halted");
@@ -163,6 +171,8 @@ public class ScriptInterpreterTests
         h.I.Execute("#regex {Bob hits you hard} {%1 hits you %2} {#var {r} {%1/%2}} {#var {r} {none}}");
         h.I.Execute("#list {l} {create} {a;b};#list {l} {add} {c};#list {l} {size} {n}");
 
+        h.I.Execute("#format {b} {%3B %36Z 100%% %s} {12} {zz} {done}");
+        Assert.Equal("5 1295 100% done", h.I.Variables.Get("b"));
         Assert.Equal("Bob has 42 hp", h.I.Variables.Get("f"));
         Assert.Equal("HELLO", h.I.Variables.Get("u"));
         Assert.Equal("Bob/hard", h.I.Variables.Get("r"));
@@ -208,6 +218,20 @@ public class ScriptInterpreterTests
         h.I.ProcessOutput("A received line");
         h.I.Execute("#log {off}");
         Assert.Matches(@"^\[\d\d:\d\d:\d\d\] A received line$", File.ReadAllLines(path)[^1]);
+    }
+
+    [Fact]
+    public void GrepPagesMatchesFromTheNewest()
+    {
+        var h = new Harness();
+        var buffer = new OutputBuffer();
+        h.I.GetScrollback = n => buffer.GetLines(n).Select(l => l.RawText);
+        for (int i = 1; i <= 200; i++) buffer.AddLine(new OutputLine { RawText = i % 2 == 0 ? $"hit {i}" : $"miss {i}" });
+
+        h.I.Execute("#grep {hit};#grep {2} {hit}");
+        var shown = h.TakeShown();
+        Assert.Equal(80, shown.Length);
+        Assert.Equal(("hit 122", "hit 200", "hit 42"), (shown[0], shown[39], shown[40]));
     }
 
     [Fact]
