@@ -367,10 +367,10 @@ public sealed partial class ScriptInterpreter
             _currentSourceFile = fullPath;
             // Set base dir only from the outermost loaded script
             _scriptBaseDir ??= Path.GetDirectoryName(fullPath) ?? AppPaths.DataDir;
-            Execute(content);
-            // The prior source file is not restored if Execute throws. After an error,
-            // _currentSourceFile still names the failed file.
-            _currentSourceFile = priorSource;
+            // The prior source file is restored even if Execute throws, so later commands are not
+            // attributed to the failed file.
+            try { Execute(content); }
+            finally { _currentSourceFile = priorSource; }
             // Entries are keyed by full path, so loading the same file again only updates its
             // timestamp.
             int existingIdx = _loadedScripts.FindIndex(s => s.FilePath == fullPath);
@@ -389,10 +389,8 @@ public sealed partial class ScriptInterpreter
     /// <summary>Removes a script from the loaded-scripts tracking list.</summary>
     public void UntrackScript(string path)
     {
-        // GetFullPath is used to match the keys LoadScript stores. A relative path given here
-        // resolves against the process working directory, which is not the directory ResolvePath
-        // uses.
-        var fullPath = Path.GetFullPath(path);
+        // ResolvePath gives the keys LoadScript stores, so a relative path resolves as it did there.
+        var fullPath = ResolvePath(path);
         _loadedScripts.RemoveAll(s => s.FilePath == fullPath);
     }
 

@@ -186,8 +186,9 @@ public sealed partial class ScriptInterpreter
                    : value * 3_600_000;
             var captured = name;
             // The label is copied into a local so the timer callback fires the event by this name.
-            // The callback runs on a thread-pool thread, not the caller's thread.
-            var t = new Timer(_ => FireEvent(captured), null, ms, ms);
+            // The callback runs on a thread-pool thread, so the event is fired through UiPost when
+            // that is set, as tickers are.
+            var t = new Timer(_ => ExecuteOnUi(() => FireEvent(captured)), null, ms, ms);
             _timeEventTimers[name] = t;
             _log.LogDebug("Time event timer started: {Name} every {Ms}ms", name, ms);
         }

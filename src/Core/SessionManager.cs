@@ -409,7 +409,7 @@ public sealed class SessionManager : IAsyncDisposable
             // handshake failed — so this MUD isn't TLS-capable. Retry once as
             // plain Telnet and switch the saved profile over so subsequent
             // connects work without the user having to untick anything by hand.
-            _parser.Parse("\x1b[33m[SSL/TLS handshake failed — this server doesn't appear to support TLS. Retrying as a plain connection and turning SSL/TLS off for this profile…]\x1b[0m");
+            PostToUi(() => _parser.Parse("\x1b[33m[SSL/TLS handshake failed — this server doesn't appear to support TLS. Retrying as a plain connection and turning SSL/TLS off for this profile…]\x1b[0m"));
             profile.UseSsl = false;
             PersistUseSslDisabled(profile.Id);
 

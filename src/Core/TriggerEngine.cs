@@ -23,9 +23,9 @@ namespace brimeVel.Client.Core
         public string Add(string pattern, string action, bool isGag = false, double priority = 5,
             string? className = null, string? sourceFile = null, string engine = "TinTin")
         {
-            // Ids come from a counter that is incremented outside the lock, so adds from several
-            // threads at once can produce the same id.
-            string id = $"trigger_{++_idSeq}";
+            // Ids come from a counter incremented atomically, so adds from several threads at once
+            // get distinct ids.
+            string id = $"trigger_{Interlocked.Increment(ref _idSeq)}";
             var def = new TriggerDefinition(id, pattern, action, isGag, priority, className)
             {
                 SourceFile = sourceFile,
@@ -41,7 +41,7 @@ namespace brimeVel.Client.Core
         public string Add(string patternSource, Regex compiledPattern, string action, bool isGag = false, double priority = 5,
             string? className = null, string? sourceFile = null, string engine = "TinTin")
         {
-            string id  = $"trigger_{++_idSeq}";
+            string id  = $"trigger_{Interlocked.Increment(ref _idSeq)}";
             var    def = new TriggerDefinition(id, patternSource, compiledPattern, action, isGag, priority, className)
             {
                 SourceFile = sourceFile,
@@ -57,14 +57,17 @@ namespace brimeVel.Client.Core
             string? className = null, string? sourceFile = null, string engine = "TinTin")
         {
             // An existing trigger with this name is replaced, so a name never occurs twice. The
-            // remove and the insert take the lock separately, so another thread can see the list
-            // without it for a moment.
-            lock (_lock) _triggers.RemoveAll(t => t.Id == name);
-            InsertSorted(new TriggerDefinition(name, pattern, action, isGag, priority, className)
+            // remove and the insert hold the lock together, so two threads setting one name leave
+            // one trigger.
+            lock (_lock)
             {
-                SourceFile = sourceFile,
-                Engine     = engine
-            });
+                _triggers.RemoveAll(t => t.Id == name);
+                InsertSorted(new TriggerDefinition(name, pattern, action, isGag, priority, className)
+                {
+                    SourceFile = sourceFile,
+                    Engine     = engine
+                });
+            }
             _log.LogDebug("Named trigger set: {Name}  pattern={Pattern}", name, pattern);
         }
 
@@ -72,12 +75,15 @@ namespace brimeVel.Client.Core
             string action, bool isGag = false, double priority = 5, string? className = null,
             string? sourceFile = null, string engine = "TinTin")
         {
-            lock (_lock) _triggers.RemoveAll(t => t.Id == name);
-            InsertSorted(new TriggerDefinition(name, patternSource, compiledPattern, action, isGag, priority, className)
+            lock (_lock)
             {
-                SourceFile = sourceFile,
-                Engine     = engine
-            });
+                _triggers.RemoveAll(t => t.Id == name);
+                InsertSorted(new TriggerDefinition(name, patternSource, compiledPattern, action, isGag, priority, className)
+                {
+                    SourceFile = sourceFile,
+                    Engine     = engine
+                });
+            }
             _log.LogDebug("Named trigger set: {Name}  pattern={Pattern}", name, patternSource);
         }
 

@@ -147,6 +147,23 @@ public class ScriptInterpreterTests
     }
 
     [Fact]
+    public async Task TimeEventRunsOnTheUiThread()
+    {
+        var h = new Harness();
+        var posted = new ConcurrentQueue<Action>();
+        h.I.UiPost = posted.Enqueue;
+        h.I.Execute("#event {1 SECOND} {#send tick}");
+
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (DateTime.UtcNow < until && posted.IsEmpty) await Task.Delay(20);
+        Assert.Empty(h.Sent);
+        Assert.True(posted.TryDequeue(out var fire));
+        fire();
+        h.I.Execute("#unevent {1 SECOND}");
+        Assert.Equal(["tick"], h.TakeSent());
+    }
+
+    [Fact]
     public void ClassesSaveLoadAndKill()
     {
         var h = new Harness();
