@@ -94,7 +94,7 @@ public sealed class MudConnection : IAsyncDisposable
     private bool _inSubneg; // true while inside an SB ... SE block (across read boundary)
     private byte _subnegOpt; // option code of the current SB block
     private readonly List<byte> _subnegBuf = new();
-    private byte[] _pendingTelnet = []; // plain path: an unfinished telnet command, finished by the next read
+    private byte[] _pendingTelnet = []; // an unfinished telnet command, finished by the next read (or MCCP chunk)
 
     // Strips complete MXP tags (<…>), comments (<!--…--> / <!ELEMENT …>),
     // and orphaned closing tags (</tag>) that arrive in separate server messages.
@@ -730,6 +730,8 @@ public sealed class MudConnection : IAsyncDisposable
     /// </summary>
     private async Task ProcessPlainBytesAsync(byte[] buf, int count, StringBuilder lineBuffer, CancellationToken ct)
     {
+        // Finish a telnet command left unfinished by the previous chunk.
+        if (_pendingTelnet.Length > 0) { buf = [.. _pendingTelnet, .. buf.AsSpan(0, count)]; count = buf.Length; _pendingTelnet = []; }
         int i = 0;
 
         // Continue accumulating an in-progress SB block opened in a previous chunk
@@ -746,6 +748,7 @@ public sealed class MudConnection : IAsyncDisposable
                     i += 2; // skip IAC SE; main loop resumes at next byte
                     break;
                 }
+                if (buf[i] == IAC && i + 1 == count) { _pendingTelnet = [IAC]; break; } // SE may follow
                 _subnegBuf.Add(buf[i++]);
             }
             // If still buffering, bail out entirely
@@ -759,7 +762,9 @@ public sealed class MudConnection : IAsyncDisposable
 
             if (b == IAC)
             {
-                if (i + 1 >= count) { i++; break; }
+                // An IAC, or a command still missing its option byte, ends the chunk: kept for the next.
+                if (i + 1 >= count || buf[i + 1] is WILL or WONT or DO or DONT or SB && i + 2 >= count)
+                { _pendingTelnet = buf[i..count]; break; }
                 byte cmd = buf[i + 1];
 
                 if (cmd == GA || cmd == EOR)
@@ -798,6 +803,7 @@ public sealed class MudConnection : IAsyncDisposable
                             sbDone = true;
                             break;
                         }
+                        if (buf[i] == IAC && i + 1 == count) break; // kept below: SE may follow
                         _subnegBuf.Add(buf[i++]);
                     }
                     if (!sbDone) { _inSubneg = true; _subnegOpt = opt2; }

@@ -36,7 +36,7 @@ public class OutputRouter
         _outputBuffer.AddLine(new OutputLine
         {
             RawText   = prompt,
-            CleanText = prompt,
+            CleanText = AnsiParser.Strip(prompt),
             Spans     = _ansiParser.Parse(prompt),
             Timestamp = DateTime.Now
         });

@@ -42,10 +42,12 @@ public sealed class SoundPlayerService
             var player = new MediaPlayer { Volume = Math.Clamp(Volume, 0.0, 1.0) };
             player.MediaEnded  += Player_Ended;
             player.MediaFailed += Player_Failed;
-            _players.Add(player);
 
-            player.Open(new Uri(path, UriKind.Absolute));
+            // A relative path that exists is made absolute, as the Uri needs.
+            player.Open(new Uri(Path.GetFullPath(path), UriKind.Absolute));
             player.Play();
+            // Kept only once playing, so a player that failed to open is not held forever.
+            _players.Add(player);
         }
         catch (Exception ex)
         {

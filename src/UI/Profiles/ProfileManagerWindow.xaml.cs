@@ -114,6 +114,7 @@ namespace brimeVel.Client.UI.Profiles
                 LogEnabled = _current.LogEnabled,
                 LogPath = _current.LogPath,
                 LogTimestamp = _current.LogTimestamp,
+                DatabaseFilePath = _current.DatabaseFilePath,
                 CharInfoWidgets = _current.CharInfoWidgets?
                     .Select(w => new CharInfoWidget
                     {
