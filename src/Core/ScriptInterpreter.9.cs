@@ -476,7 +476,7 @@ public sealed partial class ScriptInterpreter
         string body    = cmd.Args[1];
         string secsStr = SubstituteAll(cmd.Args[2]);
 
-        if (!double.TryParse(secsStr, System.Globalization.NumberStyles.Any,
+        if (!double.TryParse(secsStr, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out double secs) || secs <= 0)
         { Warn(cmd, "seconds must be a positive number"); return; }
 

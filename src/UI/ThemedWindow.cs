@@ -106,8 +106,8 @@ public static class WindowChromeFix
         if (d is not Window window || e.NewValue is not true)
             return;
 
-        // Ensure handle creation is possible
-        if (window.IsInitialized)
+        // Hook now only if the window already has its handle; else wait for it
+        if (PresentationSource.FromVisual(window) is HwndSource)
         {
             Hook(window);
         }

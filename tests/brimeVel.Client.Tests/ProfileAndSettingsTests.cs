@@ -53,6 +53,15 @@ public class ProfileAndSettingsTests
     }
 
     [Fact]
+    public void TimerListWidgetShowsEveryEntryOfAnObjectMap()
+    {
+        // The factory builds it so from a TimerList widget; it touches no WPF type itself.
+        var timers = new UI.Panels.TimerListWidgetViewModel("Affects", "Char.Afflictions");
+        timers.UpdateFromJson("{\"haste\": 5, \"shield\": true, \"bless\": \"3m\"}");
+        Assert.Equal([("haste", "5"), ("shield", "True"), ("bless", "3m")], timers.Entries.Select(e => (e.Name, e.Duration)));
+    }
+
+    [Fact]
     public void SettingsAreSavedAndLoadedBackAndDefaultWhenMissingOrBroken()
     {
         var settings = new ClientSettings { Theme = "Light", TtsRate = 3, AnsiColors = new string?[16] };

@@ -354,13 +354,14 @@ public class ScriptInterpreterTests
         var h = new Harness();
         h.I.Execute("#event {UNKNOWN COMMAND} {#showme {caught %0}}");
         h.I.Execute("#alias {k} {kill};#var {hp} {5};#alias;#variable;#math {x};#frobnicate {a} {b}");
-        h.I.Execute("#showme {unclosed; still \\; here");
+        h.I.Execute("#ticker {t} {#send x} {1,5};#showme {unclosed; still \\; here");
 
         var shown = h.TakeShown();
         Assert.Contains("  #alias {k} {kill}", shown);
         Assert.Contains("  #variable {hp} {5}", shown);
         Assert.Contains("[Script] #math requires {varname} {expression}", shown);
         Assert.Contains("caught #frobnicate {a} {b}", shown);
+        Assert.Contains("[Script] #ticker seconds must be a positive number", shown);
         Assert.Equal("unclosed; still ; here", shown[^1]);
         Assert.Empty(h.TakeSent());
     }

@@ -29,6 +29,8 @@ public partial class OutputView : UserControl
     private static readonly SolidColorBrush MatchBrush        = MakeFrozen(0x80, 0x6D, 0x00);
     private static readonly SolidColorBrush CurrentMatchBrush = MakeFrozen(0xFF, 0xA0, 0x00);
     private readonly List<TextRange> _matches = new();
+    // The background each match had before it was highlighted, put back when highlights clear.
+    private readonly List<object> _matchBackgrounds = new();
     private int _matchIndex = -1;
 
     public OutputView()
@@ -195,7 +197,10 @@ public partial class OutputView : UserControl
             // Highlighting waits until the walk is finished, because setting a background can
             // split runs under the pointer that is still walking.
             foreach (var m in _matches)
+            {
+                _matchBackgrounds.Add(m.GetPropertyValue(TextElement.BackgroundProperty));
                 m.ApplyPropertyValue(TextElement.BackgroundProperty, MatchBrush);
+            }
         }
 
         UpdateMatchCount();
@@ -204,8 +209,9 @@ public partial class OutputView : UserControl
 
     private void ClearHighlights()
     {
-        foreach (var m in _matches)
-            m.ApplyPropertyValue(TextElement.BackgroundProperty, null);
+        for (int i = 0; i < _matchBackgrounds.Count; i++)
+            _matches[i].ApplyPropertyValue(TextElement.BackgroundProperty, _matchBackgrounds[i]);
+        _matchBackgrounds.Clear();
     }
 
     private void NextMatch()

@@ -23,7 +23,7 @@ public partial class NewDelayDialog : ThemedWindow
     {
         // Invariant culture means "1.5" parses but "1,5" does not; zero and negatives are
         // rejected.
-        if (!double.TryParse(SecondsBox.Text.Trim(), System.Globalization.NumberStyles.Any,
+        if (!double.TryParse(SecondsBox.Text.Trim(), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var secs) || secs <= 0)
         {
             MessageBox.Show("Please enter a positive number of seconds.",

@@ -159,9 +159,9 @@ namespace brimeVel.Client.UI.Editors
                 return;
             }
 
-            // Invariant culture means the interval must use a dot as decimal separator; zero,
-            // negative or unparsable values are rejected.
-            if (!double.TryParse(secondsText, System.Globalization.NumberStyles.Any,
+            // Invariant culture means the interval must use a dot as decimal separator (a comma is
+            // not taken as a thousands separator); zero, negative or unparsable values are rejected.
+            if (!double.TryParse(secondsText, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var seconds) || seconds <= 0)
             {
                 _ = MessageBox.Show("Please enter a positive interval in seconds.",

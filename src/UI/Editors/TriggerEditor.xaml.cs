@@ -165,14 +165,14 @@ public partial class TriggerEditor : ThemedWindow
         if (existingTrig != null)
             _interpreter.Triggers.Remove(existingTrig.Id);
 
-        // Saves from this form always use priority 5.0; the existing trigger's priority is not
-        // carried over. Its class is, and so is its compiled pattern while the text is unchanged
-        // (a TinTin pattern compiled as a raw regex would no longer match).
+        // A new trigger gets priority 5.0. An edited one keeps its priority and class, and its
+        // compiled pattern while the text is unchanged (a TinTin pattern compiled as a raw regex
+        // would no longer match).
         if (existingTrig != null && existingTrig.PatternSource == pattern)
-            _interpreter.Triggers.Add(pattern, existingTrig.Pattern, action, isGag, 5.0, existingTrig.Class,
+            _interpreter.Triggers.Add(pattern, existingTrig.Pattern, action, isGag, existingTrig.Priority, existingTrig.Class,
                 existingTrig.SourceFile, SelectedEngine);
         else
-            _interpreter.Triggers.Add(pattern, action, isGag, 5.0, existingTrig?.Class, existingTrig?.SourceFile,
+            _interpreter.Triggers.Add(pattern, action, isGag, existingTrig?.Priority ?? 5.0, existingTrig?.Class, existingTrig?.SourceFile,
                 SelectedEngine);
 
         // Auto-save the brimeVel triggers.

@@ -396,7 +396,7 @@ public class BadgeListWidgetViewModel : CharInfoWidgetViewModelBase
                     // Package format: objects with a "name" property (e.g. [{name:"armor"}])
                     var name = el.ValueKind == JsonValueKind.String
                         ? el.GetString()
-                        : el.TryGetProperty("name", out var nv)
+                        : el.ValueKind == JsonValueKind.Object && el.TryGetProperty("name", out var nv)
                             ? nv.GetString()
                             : el.ToString();
                     if (!string.IsNullOrWhiteSpace(name)) Items.Add(name);
@@ -512,7 +512,7 @@ public class TimerListWidgetViewModel : CharInfoWidgetViewModelBase
                     // Any other kind uses its JSON text.
                     var duration = p.Value.ValueKind == JsonValueKind.Number
                         ? p.Value.GetRawText()
-                        : p.Value.GetString() ?? p.Value.ToString();
+                        : p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.ToString();
                     Entries.Add(new TimerEntry(p.Name, duration));
                 }
                 return;
