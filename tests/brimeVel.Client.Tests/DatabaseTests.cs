@@ -152,6 +152,8 @@ public class DatabaseTests
         Assert.Equal(-1, LegendMudCalculator.CalcSpellDam(51));
         Assert.Equal(12, LegendMudCalculator.CalcSpellCrit(80, 76, 60));
         Assert.Equal(LegendMudCalculator.AcMin, LegendMudCalculator.CalcAc(100, 900, 100, 900));
+        // Low Strength earns neither all-round bonus.
+        Assert.Equal(83, LegendMudCalculator.CalcAc(10, 40, 40, 0));
         Assert.Equal((1, 25, 25), LegendMudCalculator.CalcHitrollPaths(120, 4, 100));
         Assert.Equal(3, LegendMudCalculator.CalcHprFromStats(85));
     }

@@ -90,7 +90,7 @@ public static class LegendMudCalculator
         if (per > 30) ac += (int)Math.Floor((per - 30) / -6.0);
         if (str >= 20 && dex >= 20 && con >= 20) ac -= 5;
         // Both all-round bonuses stack, so Str, Dex and Con at 40 or more take 10 off.
-        if (dex >= 40 && con >= 40) ac -= 5;
+        if (str >= 40 && dex >= 40 && con >= 40) ac -= 5;
         return Math.Max(ac, AcMin);
     }
 

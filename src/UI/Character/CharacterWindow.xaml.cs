@@ -349,11 +349,8 @@ namespace brimeVel.Client.UI.Character
                 SectionHeader("Effective Primary Stats", uiFont, mutedBrush);
                 StatHeader(new[] { "Stat", "Base+Q+KSM", "Gear", "Total" }, uiFont, mutedBrush);
 
-                var priBoxes = new[] { StrBox, MinBox, DexBox, ConBox, PerBox, SpiBox };
                 for (int i = 0; i < 6; i++)
                 {
-                    // Unparsable text shows as 0 here, as it does in ComputeStats.
-                    int.TryParse(priBoxes[i]?.Text, out int baseVal);
                     int gearVal  = gear.GetValueOrDefault(PriCols[i]);
                     int capVal   = CapValue(PriCols[i] + "_cap", gear, statDefs);
                     // A cap applies only when a "<column>_cap" stat definition exists and gear
@@ -363,7 +360,8 @@ namespace brimeVel.Client.UI.Character
                     StatRow(new[]
                     {
                         LegendMudCalculator.PrimaryStats[i],
-                        baseVal.ToString(), Sgn(gearVal),
+                        // Base, quest and KSM together are the total less gear.
+                        (eff[i] - gearVal).ToString(), Sgn(gearVal),
                         eff[i] + (capVal > 0 ? $" / {capVal}" : "")
                     }, capped ? Brushes.IndianRed : fgBrush, uiFont);
                 }
@@ -622,8 +620,13 @@ namespace brimeVel.Client.UI.Character
             foreach (var (_, combo) in _slotCombos) combo.SelectedValue = 0L;
             for (int i = 0; i < 4; i++) _charmCombos[i].SelectedIndex = 0;
             for (int i = 0; i < 6; i++) _ksmBoxes[i].Text = "0";
+            // The quests and the mode start over as a new CharacterBuild has them.
+            if (Mode198Radio   != null) Mode198Radio.IsChecked       = true;
+            if (LonghouseCombo != null) LonghouseCombo.SelectedIndex = 0;
+            if (AmuletCombo    != null) AmuletCombo.SelectedIndex    = 0;
+            if (HazelnutCombo  != null) HazelnutCombo.SelectedIndex  = 0;
             _suppressRecalc = false;
-            Recalc();
+            UpdateKsmStatus();
         }
 
         private void OnLoadSelected(object sender, SelectionChangedEventArgs e)
@@ -666,7 +669,8 @@ namespace brimeVel.Client.UI.Character
             // Clearing the selection lets the same build be picked again and re-fire
             // SelectionChanged. The handler returns early on the resulting null.
             LoadCombo.SelectedItem = null;
-            Recalc();
+            // Refreshes the KSM label, which the suppressed box handlers skipped, then recalculates.
+            UpdateKsmStatus();
         }
 
         private void OnDeleteBuild(object sender, RoutedEventArgs e)

@@ -204,7 +204,8 @@ public static class MarkdownRenderer
         // The link label gets no foreground, so it keeps the Hyperlink's own colour.
         var link = new Hyperlink(Run(label, null))
         {
-            NavigateUri = new Uri(absolute),
+            // A malformed address leaves the link without a target rather than failing the render.
+            NavigateUri = Uri.TryCreate(absolute, UriKind.Absolute, out var uri) ? uri : null,
         };
         link.RequestNavigate += (_, e) =>
         {

@@ -68,6 +68,8 @@ namespace brimeVel.Client.UI.Database.Dialogs
                 StatusBlock.Text = "Import cancelled.";
                 ProgressBar.IsIndeterminate = false;
                 CancelButton.Content = "Close";
+                // Cancel disabled the button; as Close it is used again.
+                CancelButton.IsEnabled = true;
                 _finished = true;
             }
             catch (Exception ex)
@@ -87,8 +89,8 @@ namespace brimeVel.Client.UI.Database.Dialogs
                 return;
             }
 
-            // The button is disabled until the import ends; the catch block then enables nothing,
-            // so closing the window is the way out.
+            // The button is disabled until the import ends; the cancellation catch then enables it
+            // as Close.
             _cts.Cancel();
             CancelButton.IsEnabled = false;
             StatusBlock.Text = "Cancelling...";
