@@ -123,6 +123,8 @@ namespace brimeVel.Client.UI.Profiles
                         GmcpPackage = w.GmcpPackage,
                         ValueField = w.ValueField,
                         MaxField = w.MaxField,
+                        ValueVar = w.ValueVar,
+                        MaxVar = w.MaxVar,
                         BarColor = w.BarColor,
                         Visible = w.Visible
                     })
