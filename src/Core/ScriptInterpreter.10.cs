@@ -806,10 +806,11 @@ public sealed partial class ScriptInterpreter
         }
 
         // Any parse failure returns 0, unlike ConvertToBase, which returns its input unchanged.
-        // Convert.ToInt64 takes only radix 2, 8, 10 and 16, so the digits are read here, with the
+        // Convert.ToInt64 takes only radix 2, 8, 10 and 16; other bases are read here, with the
         // same digit set ConvertToBase writes.
         try
         {
+            if (radix is 2 or 8 or 10 or 16) return Convert.ToInt64(arg.Trim(), radix);
             var text = arg.Trim().ToLowerInvariant();
             var neg = text.StartsWith('-');
             if (neg) text = text[1..];
