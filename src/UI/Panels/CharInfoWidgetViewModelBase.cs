@@ -44,6 +44,9 @@ public abstract class CharInfoWidgetViewModelBase : INotifyPropertyChanged
     /// </summary>
     public Visibility VisibilityState => Visible ? Visibility.Visible : Visibility.Collapsed;
 
+    /// <summary>The accent colour picked for the widget; a Stat Bar draws its bar with BarBrush.</summary>
+    public Brush? AccentBrush { get; init; }
+
     /// <summary>
     /// Return true when this widget should handle a GMCP package with
     /// the given lowercased package name.

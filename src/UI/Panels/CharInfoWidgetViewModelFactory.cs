@@ -16,7 +16,7 @@ public static class CharInfoWidgetViewModelFactory
     {
         "CharIdentity" => new CharIdentityWidgetViewModel(
             w.GmcpPackage, w.ValueField, w.MaxField, w.ValueVar, w.MaxVar)
-        { Visible = w.Visible },
+        { Visible = w.Visible, AccentBrush = CharInfoJsonHelpers.ParseBrush(w.BarColor) },
 
         "StatBar" => new StatBarWidgetViewModel(
             w.Label, w.GmcpPackage, w.ValueField, w.MaxField, w.BarColor,
@@ -25,22 +25,23 @@ public static class CharInfoWidgetViewModelFactory
 
         "TextField" => new TextFieldWidgetViewModel(
             w.Label, w.GmcpPackage, w.ValueField, w.ValueVar)
-        { Visible = w.Visible },
+        { Visible = w.Visible, AccentBrush = CharInfoJsonHelpers.ParseBrush(w.BarColor) },
 
         "BadgeList" => new BadgeListWidgetViewModel(
             w.Label, w.GmcpPackage, w.ValueVar)
-        { Visible = w.Visible },
+        { Visible = w.Visible, AccentBrush = CharInfoJsonHelpers.ParseBrush(w.BarColor) },
 
         "TimerList" => new TimerListWidgetViewModel(
             w.Label, w.GmcpPackage, w.ValueVar)
-        { Visible = w.Visible },
+        { Visible = w.Visible, AccentBrush = CharInfoJsonHelpers.ParseBrush(w.BarColor) },
 
-        "Header" => new HeaderWidgetViewModel(w.Label) { Visible = w.Visible },
+        "Header" => new HeaderWidgetViewModel(w.Label)
+        { Visible = w.Visible, AccentBrush = CharInfoJsonHelpers.ParseBrush(w.BarColor) },
 
         "Separator" => new SeparatorWidgetViewModel() { Visible = w.Visible },
 
         "FightBox" => new FightBoxWidgetViewModel()
-        { Visible = w.Visible },
+        { Visible = w.Visible, AccentBrush = CharInfoJsonHelpers.ParseBrush(w.BarColor) },
 
         _ => new HeaderWidgetViewModel($"[{w.Type}?]") { Visible = false }
     };
