@@ -120,7 +120,7 @@ public sealed partial class ScriptInterpreter
     // ── Macros ────────────────────────────────────────────────────────────
 
     public IReadOnlyList<MacroDefinition> GetMacros() =>
-        _macros.Select(kv => new MacroDefinition(kv.Key, kv.Value.Item1, kv.Value.Item2, kv.Value.Item3))
+        _macros.Select(kv => new MacroDefinition(kv.Key, kv.Value.Body, kv.Value.Engine, kv.Value.Enabled))
                .OrderBy(m => m.Key, StringComparer.OrdinalIgnoreCase)
                .ToList();
 
@@ -135,7 +135,7 @@ public sealed partial class ScriptInterpreter
     public bool SetMacroEnabled(string key, bool enabled)
     {
         if (!_macros.TryGetValue(key, out var macro)) return false;
-        _macros[key] = (macro.Item1, macro.Item2, enabled);
+        _macros[key] = (macro.Body, macro.Engine, enabled);
         return true;
     }
 
@@ -143,8 +143,8 @@ public sealed partial class ScriptInterpreter
     {
         // A disabled macro returns false just like a missing one, so callers cannot tell the two
         // apart.
-        if (!_macros.TryGetValue(key, out var macro) || !macro.Item3) return false;
-        Dispatch(macro.Item1, macro.Item2);
+        if (!_macros.TryGetValue(key, out var macro) || !macro.Enabled) return false;
+        Dispatch(macro.Body, macro.Engine);
         return true;
     }
 
@@ -191,19 +191,19 @@ public sealed partial class ScriptInterpreter
                 sb.AppendLine($"#ACTION {{{t.PatternSource}}} {{{t.Action}}} {{{t.Priority.ToString(CultureInfo.InvariantCulture)}}};");
         }
 
-        foreach (var kv in _functions.Where(kv => string.Equals(kv.Value.Item2, className, StringComparison.OrdinalIgnoreCase)))
-            sb.AppendLine($"#FUNCTION {{{kv.Key}}} {{{kv.Value.Item1}}};");
+        foreach (var kv in _functions.Where(kv => string.Equals(kv.Value.Class, className, StringComparison.OrdinalIgnoreCase)))
+            sb.AppendLine($"#FUNCTION {{{kv.Key}}} {{{kv.Value.Body}}};");
 
         foreach (var ev in _events)
         {
-            foreach (var h in ev.Value.Where(h => string.Equals(h.Item2, className, StringComparison.OrdinalIgnoreCase)))
-                sb.AppendLine($"#EVENT {{{ev.Key}}} {{{h.Item1}}};");
+            foreach (var h in ev.Value.Where(h => string.Equals(h.Class, className, StringComparison.OrdinalIgnoreCase)))
+                sb.AppendLine($"#EVENT {{{ev.Key}}} {{{h.Body}}};");
         }
 
         // Each ticker is written as name, body and interval, with the interval in invariant
         // culture so that a decimal point never becomes a comma.
-        foreach (var kv in _tickerData.Where(kv => string.Equals(kv.Value.Item3, className, StringComparison.OrdinalIgnoreCase)))
-            sb.AppendLine($"#TICKER {{{kv.Key}}} {{{kv.Value.Item1}}} {{{kv.Value.Item2.ToString(CultureInfo.InvariantCulture)}}};");
+        foreach (var kv in _tickerData.Where(kv => string.Equals(kv.Value.ClassName, className, StringComparison.OrdinalIgnoreCase)))
+            sb.AppendLine($"#TICKER {{{kv.Key}}} {{{kv.Value.Body}}} {{{kv.Value.Seconds.ToString(CultureInfo.InvariantCulture)}}};");
 
         foreach (var h in _highlights.Where(h => string.Equals(h.ClassName, className, StringComparison.OrdinalIgnoreCase)))
             sb.AppendLine($"#HIGHLIGHT {{{h.Src}}} {{{AnsiColorName(h.Ansi)}}};");
@@ -217,8 +217,8 @@ public sealed partial class ScriptInterpreter
                 sb.AppendLine($"#VARIABLE {{{v.Key}}} {{{v.Value}}};");
         }
 
-        foreach (var kv in _buttons.Where(kv => string.Equals(kv.Value.Item2, className, StringComparison.OrdinalIgnoreCase)))
-            sb.AppendLine($"#BUTTON {{{kv.Key}}} {{{kv.Value.Item1}}};");
+        foreach (var kv in _buttons.Where(kv => string.Equals(kv.Value.ClassName, className, StringComparison.OrdinalIgnoreCase)))
+            sb.AppendLine($"#BUTTON {{{kv.Key}}} {{{kv.Value.Command}}};");
 
         sb.AppendLine($"#CLASS {{{className}}} {{close}};");
         return sb.ToString();

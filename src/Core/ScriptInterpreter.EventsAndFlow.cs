@@ -268,7 +268,7 @@ public sealed partial class ScriptInterpreter
                 w.WriteLine($"#substitute {{{s.Src}}} {{{s.Replacement}}}");
             foreach (var (name, (body, _)) in _functions)
                 w.WriteLine($"#function {{{name}}} {{{body}}}");
-            foreach (var (name, (body, key, _)) in _macros)
+            foreach (var (name, (body, _, _)) in _macros)
                 w.WriteLine($"#macro {{{name}}} {{{body}}}");
             foreach (var (eventName, handlers) in _events)
                 foreach (var (body, _, _) in handlers)
@@ -277,7 +277,7 @@ public sealed partial class ScriptInterpreter
             // with those three values.
             foreach (var (label, (body, interval, _, _, _)) in _tickerData)
                 w.WriteLine($"#ticker {{{label}}} {{{body}}} {{{interval.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}");
-            foreach (var (name, (body, icon)) in _buttons)
+            foreach (var (name, (body, _)) in _buttons)
                 w.WriteLine($"#button {{{name}}} {{{body}}}");
             Echo($"[Write] Saved to {path}");
         }
