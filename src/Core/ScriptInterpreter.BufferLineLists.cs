@@ -97,9 +97,9 @@ public sealed partial class ScriptInterpreter {
         // Colour codes are stripped before matching so they cannot split a word, but matching
         // lines are echoed with their colours intact.
         var matches = lines.Where(l => re.IsMatch(StripAnsi(l))).ToList();
-        var page_out = matches.SkipLast((page - 1) * 40).TakeLast(40).ToList();
-        if (page_out.Count == 0) { Echo("[Grep] No matches for: " + pattern); return; }
-        foreach (var l in page_out) Echo(l);
+        var pageMatches = matches.SkipLast((page - 1) * 40).TakeLast(40).ToList();
+        if (pageMatches.Count == 0) { Echo("[Grep] No matches for: " + pattern); return; }
+        foreach (var l in pageMatches) Echo(l);
     }
 
     private void ExecSpeedwalkCmd(ScriptCommand cmd) {
@@ -122,7 +122,7 @@ public sealed partial class ScriptInterpreter {
         }
         // Two-letter directions come first so they win over their one-letter prefixes.
         ReadOnlySpan<string> dirs = ["ne", "nw", "se", "sw", "n", "e", "s", "w", "u", "d"];
-        var weighted = new List<string>();
+        var steps = new List<string>();
         int i = 0;
         while (i < input.Length) {
             // Parse count prefix
@@ -139,7 +139,7 @@ public sealed partial class ScriptInterpreter {
             bool matched = false;
             foreach (var dir in dirs) {
                 if (i + dir.Length <= input.Length && input.AsSpan(i, dir.Length).Equals(dir.AsSpan(), StringComparison.OrdinalIgnoreCase)) {
-                    for (int k = 0; k < count; k++) weighted.Add(dir);
+                    for (int k = 0; k < count; k++) steps.Add(dir);
                     i += dir.Length;
                     matched = true;
                     break;
@@ -148,8 +148,8 @@ public sealed partial class ScriptInterpreter {
             if (!matched) return null;
         }
         // Check we have multiple directions
-        if (weighted.Count <= 1) return null;
-        return string.Join(";", weighted);
+        if (steps.Count <= 1) return null;
+        return string.Join(";", steps);
     }
 
 
@@ -186,11 +186,10 @@ public sealed partial class ScriptInterpreter {
                 break;
             case "quiet":
                 if (cmd.Args.Count > 1) {
-                    var child = cmd.Args[1] + "";
                     // A counter rather than a flag lets nested quiet calls work. The finally block
                     // restores the depth even if the inner command throws.
                     _quietDepth++;
-                    try { Execute(SubstituteAll(child)); } finally { _quietDepth--; }
+                    try { Execute(SubstituteAll(cmd.Args[1])); } finally { _quietDepth--; }
                 }
                 break;
             case "oneshot":
@@ -199,8 +198,7 @@ public sealed partial class ScriptInterpreter {
                 _oneshotActive = 1;
                 break;
             case "multishot":
-                int ms = cmd.Args.Count > 1 && int.TryParse(SubstituteAll(cmd.Args[1]), out var mnum) ? mnum : 1;
-                _oneshotActive = ms;
+                _oneshotActive = cmd.Args.Count > 1 && int.TryParse(SubstituteAll(cmd.Args[1]), out var mnum) ? mnum : 1;
                 break;
             case "log":
                 if (cmd.Args.Count >= 3) {

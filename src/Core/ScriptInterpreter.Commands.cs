@@ -280,7 +280,7 @@ public sealed partial class ScriptInterpreter
                 if (delay <= 0)
                 {
                     foreach (var step in steps) SendToMud?.Invoke(step);
-                    FireEventAsyncEndOfRun();
+                    FireEndOfRunEvents();
                 }
                 else _ = RunPathAsync(steps, delay);
                 break;
@@ -303,7 +303,7 @@ public sealed partial class ScriptInterpreter
             await Task.Delay(TimeSpan.FromSeconds(delay)).ConfigureAwait(false);
             ExecuteOnUi(() => SendToMud?.Invoke(step));
         }
-        ExecuteOnUi(FireEventAsyncEndOfRun);
+        ExecuteOnUi(FireEndOfRunEvents);
     }
 
     private void ExecuteOnUi(Action action)

@@ -389,15 +389,15 @@ public sealed partial class ScriptInterpreter
         ActiveMap.CurrentRoom.Exits[dir] = new MapExit { TargetId = dest.Id };
 
         // Push undo entry: restore the old exit or remove it entirely.
-        string undoFromId2 = ActiveMap.CurrentRoom.Id, undoDir2 = dir;
+        string undoFromId = ActiveMap.CurrentRoom.Id, undoDir = dir;
         var undoPrev = prevExit;
         // This undo restores only the forward exit. A reverse link added by "both" stays.
         _mapUndoStack.Push(() =>
         {
-            if (ActiveMap?.Rooms.TryGetValue(undoFromId2, out MapRoom? fr2) == true)
+            if (ActiveMap?.Rooms.TryGetValue(undoFromId, out MapRoom? fromRoom) == true)
             {
-                if (undoPrev is not null) fr2.Exits[undoDir2] = undoPrev;
-                else fr2.Exits.Remove(undoDir2);
+                if (undoPrev is not null) fromRoom.Exits[undoDir] = undoPrev;
+                else fromRoom.Exits.Remove(undoDir);
             }
         });
 

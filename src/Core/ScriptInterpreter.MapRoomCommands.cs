@@ -146,7 +146,7 @@ namespace brimeVel.Client.Core
 
         private void ExecMapFlag(ScriptCommand cmd)
         {
-            // mapflag {flag_name} {on|off}  — sets a named flag on the current room
+            // #map flag {flag_name} {on|off}  — sets a named flag on the current room
             if (cmd.Args.Count < 2) { Warn(cmd, "requires {flag} [{on|off}]"); return; }
             if (ActiveMap is null) { Echo("[Map] No active map."); return; }
 
@@ -212,7 +212,7 @@ namespace brimeVel.Client.Core
 
         private void ExecMapWeight(ScriptCommand cmd)
         {
-            // mapweight {direction} {weight}
+            // #map weight {direction} {weight}
             if (cmd.Args.Count < 3) { Warn(cmd, "requires {direction} {weight}"); return; }
             if (ActiveMap.CurrentRoom is null) return;
 
@@ -265,8 +265,8 @@ namespace brimeVel.Client.Core
             // arguments.
             string varName = cmd.Args[2];
 
-            void SetSub(string as_, string by)
-                => Variables.Set(varName + "[" + as_ + "]", by, _currentClass);
+            void SetSub(string key, string text)
+                => Variables.Set(varName + "[" + key + "]", text, _currentClass);
 
             MapRoom? room = cmd.Args.Count >= 4
                 ? ActiveMap.Resolve(SubstituteAll(cmd.Args[3]))
@@ -337,7 +337,7 @@ namespace brimeVel.Client.Core
 
         private void ExecMapAt(ScriptCommand cmd)
         {
-            // hwmapat roomId "command"
+            // #map at {roomid} {command}
             if (cmd.Args.Count < 3) { Warn(cmd, "requires {roomid} {command}"); return; }
             if (ActiveMap is null) return;
 
@@ -350,7 +350,7 @@ namespace brimeVel.Client.Core
                 return;
             }
 
-            // Temporarily set the current room so hwmap* commands operate on it
+            // Temporarily set the current room so #map commands operate on it
             string? saved = ActiveMap.CurrentRoomId;
             ActiveMap.CurrentRoomId = target.Id;
             Execute(SubstituteAll(cmd.Args[2]));
@@ -364,7 +364,7 @@ namespace brimeVel.Client.Core
 
         private void ExecMapExit(ScriptCommand cmd)
         {
-            // hwmapexit {dir} {command|weight|door} {value}
+            // #map exit {dir} {command|weight|nogo|door} {value}
             if (cmd.Args.Count < 4) { Warn(cmd, "requires {dir} {command|weight|nogo} {value}"); return; }
             if (ActiveMap?.CurrentRoom is null) { Echo("[Map] No current room."); return; }
 
@@ -385,7 +385,7 @@ namespace brimeVel.Client.Core
                     Echo($"[Map] Exit '{dir}' command set to '{value}'.");
                     break;
                 case "weight":
-                    // A bad or non-positive weight is ignored without a message, unlike mapweight.
+                    // A bad or non-positive weight is ignored without a message, unlike #map weight.
                     if (int.TryParse(value, out int w) && w >= 1) { exit.Weight = w; }
                     break;
                 case "nogo":
@@ -456,7 +456,7 @@ namespace brimeVel.Client.Core
 
         private void ExecMapInfo(ScriptCommand cmd)
         {
-            // mapinfo [name_or_id]  — print room details to main output
+            // #map info [name_or_id]  — print room details to main output
             MapRoom? room;
             // The second test is covered by the first, since a one-argument command already has
             // fewer than two arguments.

@@ -70,18 +70,18 @@ public sealed partial class ScriptInterpreter
         _log      = logger    ?? NullLogger<ScriptInterpreter>.Instance;
 
         // Fire VARIABLE UPDATED whenever any engine changes a named variable/event argument
-        bool _inVarUpdated = false;
+        bool inVarUpdated = false;
         // Both the handler and the flag are captured by the closure. Every variable change from
         // any engine passes through here, including changes made inside event handlers.
         Variables.VariableChanged += (_, e) =>
         {
-            if (_inVarUpdated) return;
-            _inVarUpdated = true;
-            // The _inVarUpdated flag keeps a VARIABLE UPDATED handler that sets variables from
+            if (inVarUpdated) return;
+            inVarUpdated = true;
+            // The inVarUpdated flag keeps a VARIABLE UPDATED handler that sets variables from
             // firing the event again, which would recurse without bound. The flag is cleared in
             // finally so that a throwing handler does not mute later updates.
             try { FireEvent("VARIABLE UPDATED " + e.Name, [e.Name, e.NewValue ?? "", e.OldValue ?? ""]); }
-            finally { _inVarUpdated = false; }
+            finally { inVarUpdated = false; }
         };
     }
 

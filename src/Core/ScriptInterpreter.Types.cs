@@ -10,8 +10,8 @@ namespace brimeVel.Client.Core;
 public sealed partial class ScriptInterpreter
 {
     // ─── END OF RUN ──────────────────────────────────────────────────────────
-    // Fires the built-in triggers END OF RUN and END OF PATH when /run finishes all steps.
-    private void FireEventAsyncEndOfRun()
+    // Fires the built-in events END OF RUN and END OF PATH when #path run finishes all steps.
+    private void FireEndOfRunEvents()
     {
         FireEvent("END OF RUN");
         FireEvent("END OF PATH");
