@@ -142,7 +142,7 @@ namespace brimeVel.Client.Core
             lock (_lock) snapshot = _triggers.Where(t => t.IsEnabled).ToList();
 
             var results = new List<TriggerMatch>();
-            bool passedThrough = false;
+            bool nonGagMatched = false;
             foreach (TriggerDefinition def in snapshot)
             {
                 Match m = def.Pattern.Match(line);
@@ -164,10 +164,10 @@ namespace brimeVel.Client.Core
 
                 // Only the first matching non-gag trigger in priority order fires. Later non-gag
                 // matches are dropped, but gags after it still count.
-                if (passedThrough) continue;
+                if (nonGagMatched) continue;
 
                 results.Add(new TriggerMatch(def, m));
-                passedThrough = true;
+                nonGagMatched = true;
             }
             return results;
         }
