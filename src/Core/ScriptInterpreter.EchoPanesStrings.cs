@@ -238,7 +238,7 @@ public sealed partial class ScriptInterpreter
     // ---- #split / #unsplit ------------------------------------------------
 
     /// <summary>Fires when a pane's drawn content changes, with its lines sorted by row.</summary>
-    public event Action<string, IReadOnlyList<(int, string)>>? PaneContentUpdated;
+    public event Action<string, IReadOnlyList<(int Row, string Text)>>? PaneContentUpdated;
 
     private void ExecSplit(ScriptCommand cmd)
     {
@@ -376,7 +376,7 @@ public sealed partial class ScriptInterpreter
             if (_paneBuffers.TryGetValue(paneId, out var lines) && lines.Count > 0)
             {
                 // The sort is stable, so lines sharing a row stay in the order they were drawn.
-                var sorted = lines.OrderBy(l => l.Item1).ToList();
+                var sorted = lines.OrderBy(l => l.Row).ToList();
                 PaneContentUpdated?.Invoke(paneId, sorted);
             }
         }
