@@ -177,12 +177,10 @@ public sealed class MudConnection : IAsyncDisposable
             _client = new TcpClient { NoDelay = true };
 
             // Connect by IP address when the host parses as one, otherwise by hostname
-            IPAddress? ip = null;
-            var result = IPAddress.TryParse(host, out ip);
-            if (result)
+            if (IPAddress.TryParse(host, out var ip))
             {
                 _log.LogInformation("Connecting by IP address {IP}:{Port}", ip, port);
-                await _client.ConnectAsync(ip!, port, ct).ConfigureAwait(false);
+                await _client.ConnectAsync(ip, port, ct).ConfigureAwait(false);
             }
             else
             {
@@ -411,7 +409,7 @@ public sealed class MudConnection : IAsyncDisposable
 
         if (cmd == IAC) // escaped 0xFF
         {
-            lineBuffer.Append((char)0xFF);
+            lineBuffer.Append((char)IAC);
             return start + 2;
         }
 
@@ -778,7 +776,7 @@ public sealed class MudConnection : IAsyncDisposable
                     }
                     i += 2;
                 }
-                else if (cmd == IAC) { lineBuffer.Append((char)0xFF); i += 2; }
+                else if (cmd == IAC) { lineBuffer.Append((char)IAC); i += 2; }
                 else if (cmd is WILL or WONT or DO or DONT)
                 {
                     if (i + 2 < count)
@@ -790,14 +788,14 @@ public sealed class MudConnection : IAsyncDisposable
                 {
                     i += 2; // skip IAC SB
                     if (i >= count) break;
-                    byte opt2 = buf[i++];
+                    byte opt = buf[i++];
                     _subnegBuf.Clear();
                     bool sbDone = false;
                     while (i < count)
                     {
                         if (i + 1 < count && buf[i] == IAC && buf[i + 1] == SE)
                         {
-                            DispatchSubnegotiation(opt2);
+                            DispatchSubnegotiation(opt);
                             _subnegBuf.Clear();
                             i += 2; // skip IAC SE
                             sbDone = true;
@@ -806,7 +804,7 @@ public sealed class MudConnection : IAsyncDisposable
                         if (buf[i] == IAC && i + 1 == count) break; // kept below: SE may follow
                         _subnegBuf.Add(buf[i++]);
                     }
-                    if (!sbDone) { _inSubneg = true; _subnegOpt = opt2; }
+                    if (!sbDone) { _inSubneg = true; _subnegOpt = opt; }
                 }
                 else { i += 2; } // other 2-byte commands
                 continue;
@@ -935,7 +933,7 @@ public sealed class MudConnection : IAsyncDisposable
             {
                 i++;
                 var sb = new System.Text.StringBuilder();
-                while (i < len && buf[start + i] >= 3 && buf[start + i] != 255)
+                while (i < len && buf[start + i] >= 3 && buf[start + i] != IAC)
                     sb.Append((char)buf[start + i++]);
                 currentVar = sb.ToString();
             }
@@ -944,7 +942,7 @@ public sealed class MudConnection : IAsyncDisposable
                 i++;
                 var sb = new System.Text.StringBuilder();
                 // Collect until next MSDP VAR/VAL control byte or IAC
-                while (i < len && buf[start + i] >= 3 && buf[start + i] != 255)
+                while (i < len && buf[start + i] >= 3 && buf[start + i] != IAC)
                     sb.Append((char)buf[start + i++]);
                 if (currentVar.Length > 0)
                 {
@@ -968,7 +966,7 @@ public sealed class MudConnection : IAsyncDisposable
             {
                 i++;
                 var sb = new System.Text.StringBuilder();
-                while (i < len && buf[start + i] >= 3 && buf[start + i] != 255)
+                while (i < len && buf[start + i] >= 3 && buf[start + i] != IAC)
                     sb.Append((char)buf[start + i++]);
                 currentVar = sb.ToString();
             }
@@ -976,7 +974,7 @@ public sealed class MudConnection : IAsyncDisposable
             {
                 i++;
                 var sb = new System.Text.StringBuilder();
-                while (i < len && buf[start + i] >= 3 && buf[start + i] != 255)
+                while (i < len && buf[start + i] >= 3 && buf[start + i] != IAC)
                     sb.Append((char)buf[start + i++]);
                 if (currentVar.Length > 0)
                 {
