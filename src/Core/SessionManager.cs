@@ -16,7 +16,7 @@ public sealed class SessionManager : IAsyncDisposable
     private readonly MudOutputParser                        _parser;
     private readonly OutputRouter                           _router;
     private readonly TtsNarrator                            _narrator;
-    private readonly brimeVel.Client.Core.Lua.LuaScriptEngine  _luaEngine;
+    private readonly LuaScriptEngine                        _luaEngine;
     private readonly ILogger<SessionManager>                _log;
 
     /// <summary>Saved UI context so background-thread callbacks can be dispatched back to the UI thread.</summary>
@@ -96,7 +96,7 @@ public sealed class SessionManager : IAsyncDisposable
         Connection       = new MudConnection(loggerFactory?.CreateLogger<MudConnection>());
         Interpreter      = new ScriptInterpreter(logger: loggerFactory?.CreateLogger<ScriptInterpreter>());
         Interpreter.Sounds = new SoundPlayerService(loggerFactory?.CreateLogger<SoundPlayerService>());
-        _luaEngine       = new brimeVel.Client.Core.Lua.LuaScriptEngine(Interpreter, loggerFactory?.CreateLogger<brimeVel.Client.Core.Lua.LuaScriptEngine>());
+        _luaEngine       = new LuaScriptEngine(Interpreter, loggerFactory?.CreateLogger<LuaScriptEngine>());
         Interpreter.RegisterEngine(_luaEngine);
         MapAdapter       = new MapAdapter();
 
@@ -272,9 +272,9 @@ public sealed class SessionManager : IAsyncDisposable
             var ansiParser = _parser.AnsiParser;
             var outputLines = rawLines.Select(l => new OutputLine
             {
-                RawText   = l.Item2,
-                CleanText = StripAnsi(l.Item2),
-                Spans     = ansiParser.Parse(l.Item2),
+                RawText   = l.Text,
+                CleanText = StripAnsi(l.Text),
+                Spans     = ansiParser.Parse(l.Text),
                 Timestamp = DateTime.Now,
             }).ToList();
 
@@ -467,20 +467,20 @@ public sealed class SessionManager : IAsyncDisposable
             }
             if (nameSent || !matchName)
                 if (passwordSent || !matchPassword)
-                    Disconnected();
+                    Unhook();
         }
 
-        void Disconnected()
+        void Unhook()
         {
             Connection.LineReceived   -= Handler;
             Connection.PromptReceived -= Handler;
-            Connection.Disconnected   -= Disconnected;
+            Connection.Disconnected   -= Unhook;
         }
 
         Connection.LineReceived   += Handler;
         Connection.PromptReceived += Handler;
-        Connection.Disconnected   += Disconnected;
-        return Disconnected;
+        Connection.Disconnected   += Unhook;
+        return Unhook;
     }
 
     public void SendInput(string text)
