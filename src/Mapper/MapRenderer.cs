@@ -19,7 +19,7 @@ public class MapRenderer
             ["u"] = (0, 0, 1),   ["d"] = (0, 0, -1),
         };
 
-    private static readonly Typeface SegoUI = new("Segoe UI");
+    private static readonly Typeface SegoeUI = new("Segoe UI");
 
     // (startX, startY, endX, endY) as fractions of sz, relative to room top-left
     private static readonly Dictionary<string, (double sx, double sy, double ex, double ey)> _exitEdge =
@@ -274,7 +274,7 @@ public class MapRenderer
 
     private Dictionary<string, (int gridX, int gridY, int gridZ)> ComputeDisplayPositions()
     {
-        var positions = new Dictionary<string, (int, int, int)>();
+        var positions = new Dictionary<string, (int gridX, int gridY, int gridZ)>();
         var occupied = new Dictionary<(int, int, int), bool>();
         var queue = new Queue<string>();
 
@@ -306,7 +306,7 @@ public class MapRenderer
                 // target.
                 if (!_dirDelta.TryGetValue(dir, out var delta)) continue;
 
-                var next = (pos.Item1 + delta.dx, pos.Item2 + delta.dy, pos.Item3 + delta.dz);
+                var next = (pos.gridX + delta.dx, pos.gridY + delta.dy, pos.gridZ + delta.dz);
                 // The first room to reach a cell keeps it. A later room aiming there is left
                 // unplaced, along with any room reachable only through it, so it is neither drawn
                 // nor hit-testable.
@@ -460,7 +460,7 @@ public class MapRenderer
             if (hasDown) label += "↓";
 
             var tt = new FormattedText(label, CultureInfo.InvariantCulture,
-                FlowDirection.LeftToRight, SegoUI, fontSize, pal.LabelBrush, ppd);
+                FlowDirection.LeftToRight, SegoeUI, fontSize, pal.LabelBrush, ppd);
 
             dc.DrawText(tt, new Point(rect.X + 2, rect.Y + 2));
         }
@@ -481,7 +481,7 @@ public class MapRenderer
         // The heart glyph uses the same resource as the player outline, so the two match.
         var brush = ResBrush("MapPlayerStroke", Colors.White);
         var ft = new FormattedText("♥", CultureInfo.InvariantCulture,
-            FlowDirection.LeftToRight, SegoUI,
+            FlowDirection.LeftToRight, SegoeUI,
             Math.Max(7, 10 * _model.DisplayZoom), brush, ppd);
 
         dc.DrawText(ft, new Point(center.X - ft.Width / 2, center.Y - ft.Height / 2));
