@@ -174,26 +174,26 @@ public class MapModel
     {
         // Sniff the first character: '<' = Mudlet XML, '{' or '[' = JSON,
         // anything else = TinTin++ plain text.
-        int firstByte;
+        int firstChar;
         // The UTF-8 reader skips a byte-order mark, so the first character read is real content.
         // An empty file reads as -1 and goes to the plain-text loader.
         using (var s = new System.IO.StreamReader(path, Encoding.UTF8))
-            firstByte = s.Read();
+            firstChar = s.Read();
 
-        if (firstByte == '<')
+        if (firstChar == '<')
             return LoadFromMudletXmlFile(path);
-        if (firstByte == '{' || firstByte == '[')
+        if (firstChar == '{' || firstChar == '[')
         {
-            var json = JsonSerializer.Deserialize<MapModel>(File.ReadAllText(path, Encoding.UTF8), _jsonOpts)
-                       ?? new MapModel();
-            json.Filename = path;
+            var loaded = JsonSerializer.Deserialize<MapModel>(File.ReadAllText(path, Encoding.UTF8), _jsonOpts)
+                         ?? new MapModel();
+            loaded.Filename = path;
             // The serializer fills new dictionaries that compare case-sensitively; landmarks and
             // terrains are looked up ignoring case.
-            json.Landmarks = new(json.Landmarks, StringComparer.OrdinalIgnoreCase);
-            json.Terrains  = new(json.Terrains, StringComparer.OrdinalIgnoreCase);
+            loaded.Landmarks = new(loaded.Landmarks, StringComparer.OrdinalIgnoreCase);
+            loaded.Terrains  = new(loaded.Terrains, StringComparer.OrdinalIgnoreCase);
             // Loaded JSON does not carry the id counter, so it is rebuilt from the room keys.
-            json.RebuildNextId();
-            return json;
+            loaded.RebuildNextId();
+            return loaded;
         }
         return LoadFromTinTinFile(path);
     }
@@ -447,10 +447,10 @@ public class MapModel
         foreach (var room in mapEl.Element("rooms")?.Elements("room") ?? [])
         {
             if (room.Attribute("id") is not { } idAttr) continue;
-            int id2 = (int)idAttr;
+            int numericId = (int)idAttr;
             // Only positive ids are loaded.
-            if (id2 <= 0) continue;
-            string id = id2.ToString();
+            if (numericId <= 0) continue;
+            string id = numericId.ToString();
 
             var r = new MapRoom
             {

@@ -416,7 +416,7 @@ public partial class MapPanel : UserControl
     public record RoomEditArgs(
         string RoomId, string Name, string Description, string Area,
         string Vnum, string Color, List<string> Flags,
-        List<(string Dir, DoorState State, bool Follow)> ExitEdits);
+        List<(string Direction, DoorState Door, bool NoGo)> ExitEdits);
 
     public record DigArgs(string FromRoomId, string Direction, string NewRoomName);
 
