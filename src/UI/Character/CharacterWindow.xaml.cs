@@ -432,8 +432,8 @@ namespace brimeVel.Client.UI.Character
             var (drSTR, drDEX, drCON) = LegendMudCalculator.CalcDamrollPaths(str, dex, con);
             // Only up to 27 hitroll from gear and charms counts. For example, 31 from gear shows
             // +27, and the total is the best stat path plus 27.
-            int hrGear = Math.Min(gear.GetValueOrDefault("stat_hitroll"), 27);
-            int drGear = Math.Min(gear.GetValueOrDefault("stat_damroll"), 27);
+            int hrGear = Math.Min(gear.GetValueOrDefault("stat_hitroll"), LegendMudCalculator.ItemHitrollCap);
+            int drGear = Math.Min(gear.GetValueOrDefault("stat_damroll"), LegendMudCalculator.ItemDamrollCap);
             // Of the three stat paths, the largest is used. For example, dex 5, str 3 and con 2
             // gives +5.
             int hrC    = Math.Max(hrDEX, Math.Max(hrSTR, hrCON));
@@ -442,16 +442,16 @@ namespace brimeVel.Client.UI.Character
             int acC  = LegendMudCalculator.CalcAc(str, dex, con, per);
             int acG  = gear.GetValueOrDefault("stat_armor_class");
             // AC has a floor of -250. For example, -200 from stats plus -80 from gear shows -250.
-            int acT  = Math.Max(acC + acG, -250);
+            int acT  = Math.Max(acC + acG, LegendMudCalculator.AcMin);
 
             int sdC  = LegendMudCalculator.CalcSpellDam(mind);
             int sdG  = gear.GetValueOrDefault("stat_spell_damroll");
             // Spell damage totals stop at 40; the row turns gold once that is reached.
-            int sdT  = Math.Min(sdC + sdG, 40);
+            int sdT  = Math.Min(sdC + sdG, LegendMudCalculator.SpellDamCap);
 
             int scC  = LegendMudCalculator.CalcSpellCrit(mind, per, spi);
             int scG  = gear.GetValueOrDefault("stat_spell_critical");
-            int scT  = Math.Min(scC + scG, 40);
+            int scT  = Math.Min(scC + scG, LegendMudCalculator.SpellCritCap);
 
             int hprC = LegendMudCalculator.CalcHprFromStats(con);
             int hprG = gear.GetValueOrDefault("stat_hit_point_regen");
@@ -461,7 +461,7 @@ namespace brimeVel.Client.UI.Character
             int par  = gear.GetValueOrDefault("stat_parry_bonus");
             // Mana reduction is clamped to 50 before display, so the gear column also shows the
             // clamped value.
-            int mrd  = Math.Min(gear.GetValueOrDefault("stat_mana_reduction"), 50);
+            int mrd  = Math.Min(gear.GetValueOrDefault("stat_mana_reduction"), LegendMudCalculator.ManaReductionCap);
 
             StatHeader(new[] { "Stat", "From Stats", "From Gear", "Total" },
                        this.Res<FontFamily>("UIFont"), this.Res<Brush>("TextMuted"));
@@ -474,20 +474,20 @@ namespace brimeVel.Client.UI.Character
             StatRow(new[] { $"Damroll  (str:{drSTR} dex:{drDEX} con:{drCON})",
                             Sgn(drC), Sgn(drGear), Sgn(drC + drGear) }, fg, font);
             StatRow(new[] { "AC", acC.ToString(), Sgn(acG), acT.ToString() }, fg, font);
-            StatRow(new[] { $"Spell Dam (cap {40})",
+            StatRow(new[] { $"Spell Dam (cap {LegendMudCalculator.SpellDamCap})",
                             sdC.ToString(), Sgn(sdG), sdT.ToString() },
-                    sdT >= 40 ? Brushes.Gold : fg, font);
-            StatRow(new[] { $"Spell Crit (cap {40})",
+                    sdT >= LegendMudCalculator.SpellDamCap ? Brushes.Gold : fg, font);
+            StatRow(new[] { $"Spell Crit (cap {LegendMudCalculator.SpellCritCap})",
                             scC.ToString(), Sgn(scG), scT.ToString() },
-                    scT >= 40 ? Brushes.Gold : fg, font);
+                    scT >= LegendMudCalculator.SpellCritCap ? Brushes.Gold : fg, font);
             StatRow(new[] { "HP Regen",   hprC.ToString(), Sgn(hprG), (hprC + hprG).ToString() }, fg, font);
             StatRow(new[] { "Mana Regen", "—",             Sgn(mpr),  mpr.ToString() }, fg, font);
             StatRow(new[] { "Move Regen", "—",             Sgn(mvr),  mvr.ToString() }, fg, font);
             StatRow(new[] { "Mitigation", "—",             Sgn(mit),  mit.ToString() }, fg, font);
             StatRow(new[] { "Parry",      "—",             Sgn(par),  par.ToString() }, fg, font);
-            StatRow(new[] { $"Mana Red. (cap {50})",
+            StatRow(new[] { $"Mana Red. (cap {LegendMudCalculator.ManaReductionCap})",
                             "—", Sgn(mrd), mrd.ToString() },
-                    mrd >= 50 ? Brushes.Gold : fg, font);
+                    mrd >= LegendMudCalculator.ManaReductionCap ? Brushes.Gold : fg, font);
         }
 
         private void SectionHeader(string text, FontFamily f, Brush b)
