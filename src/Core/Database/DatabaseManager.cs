@@ -243,7 +243,7 @@ public class DatabaseManager : IDisposable
         {
             item.Stats.TryGetValue(stats[i].ColumnName, out var v);
             // Null and empty stat strings are stored as NULL rather than as an empty string.
-            cmd.Parameters.AddWithValue($"@s{i}", string.IsNullOrEmpty(v) ? (object)DBNull.Value : v!);
+            cmd.Parameters.AddWithValue($"@s{i}", string.IsNullOrEmpty(v) ? DBNull.Value : v!);
         }
     }
 
@@ -277,7 +277,7 @@ ON CONFLICT DO UPDATE SET item_name=excluded.item_name, mob_source=excluded.mob_
             var v = cols[i].Value;
             // Empty import values are stored as NULL, and on update they overwrite an existing
             // stat value with NULL.
-            cmd.Parameters.AddWithValue($"@si{i}", string.IsNullOrEmpty(v) ? (object)DBNull.Value : v);
+            cmd.Parameters.AddWithValue($"@si{i}", string.IsNullOrEmpty(v) ? DBNull.Value : v);
         }
         cmd.ExecuteNonQuery();
     }
@@ -659,7 +659,7 @@ CREATE TABLE IF NOT EXISTS quest_steps (
     /// </summary>
     private static string QuoteIdent(string name) => "\"" + (name ?? "").Replace("\"", "\"\"") + "\"";
 
-    // ── Public helpers for ImportWindow ───────────────────────────────────────
+    // ── Public helpers for the importer and the character builder ───────────────────────────────────────
 
     /// <summary>Begin a transaction on the underlying connection.</summary>
     public SqliteTransaction BeginTransaction() => _conn.BeginTransaction();

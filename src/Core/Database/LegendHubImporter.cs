@@ -234,8 +234,8 @@ public class LegendHubImporter
                     Name   = m.GetProperty("name").GetString()?.Trim() ?? "",
                     Zone   = m.TryGetProperty("areaName", out var az)   && az.ValueKind != JsonValueKind.Null ? az.GetString() ?? "" : "",
                     Era    = m.TryGetProperty("eraName",  out var era)  && era.ValueKind != JsonValueKind.Null ? era.GetString() ?? "" : "",
-                    Xp     = m.TryGetProperty("xp",     out var xp)   && xp.ValueKind   == JsonValueKind.Number ? xp.GetInt64() : (long?)null,
-                    Gold   = m.TryGetProperty("gold",   out var gold) && gold.ValueKind == JsonValueKind.Number ? gold.GetInt32() : (int?)null,
+                    Xp     = m.TryGetProperty("xp",     out var xp)   && xp.ValueKind   == JsonValueKind.Number ? xp.GetInt64() : null,
+                    Gold   = m.TryGetProperty("gold",   out var gold) && gold.ValueKind == JsonValueKind.Number ? gold.GetInt32() : null,
                     Aggro  = m.TryGetProperty("aggro",  out var ag)   && ag.ValueKind  == JsonValueKind.True,
                     Notes  = m.TryGetProperty("notes",  out var notes) && notes.ValueKind != JsonValueKind.Null ? notes.GetString() ?? "" : "",
                     Items  = m.TryGetProperty("getItems", out var its) && its.ValueKind == JsonValueKind.Array

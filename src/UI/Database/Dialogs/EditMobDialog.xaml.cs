@@ -44,15 +44,15 @@ public partial class EditMobDialog : ThemedWindow
         // Text that does not parse, including empty, out-of-range or non-numeric input, becomes
         // null instead of an error, so a typo silently clears the value. Xp uses long, so values
         // beyond the int range are kept.
-        Result.Level       = int.TryParse(LevelBox.Text, out var lvl)  ? lvl  : (int?)null;
+        Result.Level       = int.TryParse(LevelBox.Text, out var lvl)  ? lvl  : null;
         Result.Zone        = ZoneBox.Text.Trim();
         Result.Era         = EraBox.Text.Trim();
-        Result.Xp          = long.TryParse(XpBox.Text, out var xp)     ? xp   : (long?)null;
-        Result.Gold        = int.TryParse(GoldBox.Text, out var gl)     ? gl   : (int?)null;
+        Result.Xp          = long.TryParse(XpBox.Text, out var xp)     ? xp   : null;
+        Result.Gold        = int.TryParse(GoldBox.Text, out var gl)     ? gl   : null;
         Result.Aggro       = AggroBox.IsChecked == true;
-        Result.Hp          = int.TryParse(HpBox.Text, out var hp)      ? hp   : (int?)null;
-        Result.Mana        = int.TryParse(ManaBox.Text, out var mn)     ? mn   : (int?)null;
-        Result.Movement    = int.TryParse(MvBox.Text, out var mv)      ? mv   : (int?)null;
+        Result.Hp          = int.TryParse(HpBox.Text, out var hp)      ? hp   : null;
+        Result.Mana        = int.TryParse(ManaBox.Text, out var mn)     ? mn   : null;
+        Result.Movement    = int.TryParse(MvBox.Text, out var mv)      ? mv   : null;
         Result.Description = DescBox.Text.Trim();
         Result.Items       = ItemsBox.Text.Trim();
         Result.Notes       = NotesBox.Text.Trim();
