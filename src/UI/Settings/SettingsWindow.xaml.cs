@@ -197,16 +197,16 @@ public partial class SettingsWindow : ThemedWindow
         var current = CurrentColor(idx);
         // Compared with the picked colour so choosing the default stores null instead of an
         // override.
-        var nord    = OutputView.GetDefaultPaletteColor(idx); // factory-default color
+        var factoryDefault = OutputView.GetDefaultPaletteColor(idx);
         var label   = $"{idx}: {AnsiLabels[idx]}";
 
-        var dlg = new ColorPickerDialog(label, current, nord) { Owner = this };
+        var dlg = new ColorPickerDialog(label, current, factoryDefault) { Owner = this };
         if (dlg.ShowDialog() == true)
         {
             // If the user picked the factory default, null the override so we revert cleanly.
             var c = dlg.SelectedColor;
             // Stored as "#RRGGBB" with no alpha, the only shape CurrentColor parses.
-            _ansiColors[idx] = c == nord ? null : $"#{c.R:X2}{c.G:X2}{c.B:X2}";
+            _ansiColors[idx] = c == factoryDefault ? null : $"#{c.R:X2}{c.G:X2}{c.B:X2}";
             RefreshSwatch(idx);
         }
     }
