@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     /// version. If that attribute is absent, the three-part assembly version is used, then a fixed
     /// fallback.
     /// </summary>
-    internal static readonly string _appVersion =
+    internal static readonly string AppVersion =
         Assembly.GetExecutingAssembly()
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion.Split('+')[0]
@@ -124,8 +124,8 @@ public partial class MainWindow : Window
     private void UpdateTitle(string? mudLabel = null)
     {
         Title = string.IsNullOrEmpty(mudLabel)
-            ? $"brimeVel Client {_appVersion} — Not Connected"
-            : $"brimeVel Client {_appVersion} — {mudLabel}";
+            ? $"brimeVel Client {AppVersion} — Not Connected"
+            : $"brimeVel Client {AppVersion} — {mudLabel}";
     }
 
     // --- Tab lifecycle ---

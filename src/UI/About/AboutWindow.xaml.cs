@@ -8,7 +8,7 @@ public partial class AboutWindow : ThemedWindow
     public AboutWindow()
     {
         InitializeComponent();
-        VersionText.Text = "Version " + MainWindow._appVersion;
+        VersionText.Text = "Version " + MainWindow.AppVersion;
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
