@@ -659,7 +659,7 @@ CREATE TABLE IF NOT EXISTS quest_steps (
     /// </summary>
     private static string QuoteIdent(string name) => "\"" + (name ?? "").Replace("\"", "\"\"") + "\"";
 
-    // ── Public helpers for the importer and the character builder ───────────────────────────────────────
+    // ── Public helpers for the importer and the character builder ─────────────
 
     /// <summary>Begin a transaction on the underlying connection.</summary>
     public SqliteTransaction BeginTransaction() => _conn.BeginTransaction();
